@@ -1,0 +1,13 @@
+using System.Windows;
+
+namespace MBMPlayer;
+
+public partial class App : Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var main = new MainWindow();
+        main.Show();
+    }
+}
