@@ -168,6 +168,7 @@ public class MBMEngine : IDisposable
     private bool _playSamples;
     private Header _header;
     private bool _isEditMode;
+    private byte? _chipModeOverride;
 
     private byte[] _rawData = Array.Empty<byte>();
     private byte[] _positionTable = Array.Empty<byte>();
@@ -447,27 +448,7 @@ public class MBMEngine : IDisposable
             }
         }
 
-        // MSX-AUDIO mode plays all channels on the audio chip
-        if (_header.GlobalChipMode == ChipModeOff)
-        {
-            for (int i = 0; i < 10; i++)
-                _stereoSettings[i] = ChipModeAudio;
-        }
-        else if (_header.GlobalChipMode == ChipModeAudio)
-        {
-            for (int i = 0; i < 10; i++)
-            {
-                if (i >= FirstDrumChannel && i < NumChannels && _header.IsDrumMode)
-                    _stereoSettings[i] = ChipModeOff;
-                else
-                    _stereoSettings[i] = ChipModeMusic;
-            }
-        }
-        else
-        {
-            for (int i = 0; i < 10; i++)
-                _stereoSettings[i] = _header.ChannelChipSet[i];
-        }
+        ApplyChipMode();
 
         for (int i = 0; i < 9; i++)
         {
@@ -505,6 +486,46 @@ public class MBMEngine : IDisposable
 
         Array.Clear(_stepBuffer);
         UpdateAllPanning();
+    }
+
+    /// <summary>
+    /// Derives each channel's chip (_stereoSettings) from the global chip mode in force.
+    /// </summary>
+    private void ApplyChipMode()
+    {
+        // MSX-AUDIO mode plays all channels on the audio chip
+        if (GlobalChipMode == ChipModeOff)
+        {
+            for (int i = 0; i < 10; i++)
+                _stereoSettings[i] = ChipModeAudio;
+        }
+        else if (GlobalChipMode == ChipModeAudio)
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                if (i >= FirstDrumChannel && i < NumChannels && _header.IsDrumMode)
+                    _stereoSettings[i] = ChipModeOff;
+                else
+                    _stereoSettings[i] = ChipModeMusic;
+            }
+        }
+        else
+        {
+            for (int i = 0; i < 10; i++)
+                _stereoSettings[i] = _header.ChannelChipSet[i];
+        }
+    }
+
+    /// <summary>
+    /// Plays the song in another global chip mode (0 MSX-AUDIO, 1 MSX-MUSIC, 2 STEREO), or in the
+    /// file's own when the mode is negative. Held notes are released first, so none keeps sounding
+    /// on a chip that the channel leaves.
+    /// </summary>
+    public void SetChipMode(int globalMode)
+    {
+        for (int ch = 0; ch < NumChannels; ch++) NoteOffEvent(ch);
+        _chipModeOverride = globalMode < 0 ? null : (byte)globalMode;
+        ApplyChipMode();
     }
 
     /// <summary>
@@ -1881,7 +1902,7 @@ public class MBMEngine : IDisposable
     public bool HasFinished => _hasFinished;
     public int LoopPosition => _header.LoopPosition;
     public int Tempo => CommandDrumSetMusic - _speed;
-    public byte GlobalChipMode => _header.GlobalChipMode;
+    public byte GlobalChipMode => _chipModeOverride ?? _header.GlobalChipMode;
     public bool IsDrumMode => _header.IsDrumMode;
     public byte[] GetChannelChipModes()
     {

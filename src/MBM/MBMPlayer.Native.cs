@@ -170,7 +170,7 @@ namespace MBMPlayer.MBM
 
             _transposeValue = 48;
             // There is at least one tick per step. Tempo commands later set values from 2 to 25.
-            _speed = Math.Max(1, _mbmFile.Header.StartTempo);
+            _speed = Math.Max(1, (int)_mbmFile.Header.StartTempo);
             _speedCount = 0;
             _position = 0xFF;  // first step advances to position 0
             _step = 0x0F;      // first step wraps to step 0
