@@ -188,19 +188,16 @@ internal static class TestData
         return peak;
     }
 
-    /// <summary>The pitch of the left side from its rising zero crossings, in Hz.</summary>
-    public static double Pitch(float[] stereo, int from, int to)
+    /// <summary>How strongly the left side holds the frequency (Goertzel), relative to its length.</summary>
+    public static double Strength(float[] stereo, int from, int to, double hz)
     {
-        int first = -1, last = -1, count = 0;
-        for (int i = from + 1; i < to; i++)
+        double coefficient = 2 * Math.Cos(2 * Math.PI * hz / 44100), previous = 0, beforePrevious = 0;
+        for (int i = from; i < to; i++)
         {
-            if (stereo[(i - 1) * 2] < 0 && stereo[i * 2] >= 0)
-            {
-                if (first < 0) first = i;
-                last = i;
-                count++;
-            }
+            double current = stereo[i * 2] + coefficient * previous - beforePrevious;
+            beforePrevious = previous;
+            previous = current;
         }
-        return count < 2 ? 0 : (count - 1) * 44100.0 / (last - first);
+        return Math.Sqrt(previous * previous + beforePrevious * beforePrevious - coefficient * previous * beforePrevious) / (to - from);
     }
 }
