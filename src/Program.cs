@@ -23,7 +23,7 @@ class WavChecker
         for (int i = 44; i < bytes.Length - 3; i += 4)
         {
             float leftSample = BitConverter.ToSingle(bytes, i);
-            float rightSample = i + 4 < bytes.Length ? BitConverter.ToSingle(bytes, i + 4) : 0;
+            float rightSample = i + 8 <= bytes.Length ? BitConverter.ToSingle(bytes, i + 4) : 0;
 
             if (leftSample != 0 || rightSample != 0) nonZeroCount++;
 

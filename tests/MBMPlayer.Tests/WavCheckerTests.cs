@@ -1,0 +1,50 @@
+using System.Reflection;
+using MBMPlayer.Audio;
+using NAudio.Wave;
+using static MBMPlayer.Tests.TestData;
+
+namespace MBMPlayer.Tests;
+
+/// <summary>
+/// WavChecker, run through its own Main on float WAV files written by NAudio.
+/// </summary>
+public class WavCheckerTests
+{
+    private static string Check(string path)
+    {
+        var main = Assembly.Load("WavChecker").GetType("WavChecker")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try { main.Invoke(null, [new[] { path }]); }
+        finally { Console.SetOut(console); }
+        return output.ToString();
+    }
+
+    private static string WriteWav(float[] samples)
+    {
+        string path = Path.Combine(TempDir(), "out.wav");
+        using var writer = new WaveFileWriter(path, WaveFormat.CreateIeeeFloatWaveFormat(44100, 2));
+        writer.WriteSamples(samples, 0, samples.Length);
+        return path;
+    }
+
+    [Fact]
+    public void It_reports_a_wav_with_sound_a_silent_one_and_a_missing_file()
+    {
+        using var player = new AudioPlayer();
+        player.Load(WriteFile(TempDir(), "SONG.MBM", NoteSong(37)), false, false, null, false,
+            0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, false);
+        var provider = (MBMSampleProvider)typeof(AudioPlayer).GetField("_provider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
+        string sound = WriteWav(Render(provider, 0.5));
+        string silent = WriteWav(new float[20000]);
+
+        string report = Check(sound);
+        Assert.Contains($"File size: {new FileInfo(sound).Length} bytes", report);
+        Assert.Matches(@"Non-zero samples: \d{4,}", report);
+        Assert.Contains("WAV contains audio data!", report);
+
+        Assert.Contains("WAV appears to be silent/empty", Check(silent));
+        Assert.Equal("File not found: /no/such.wav", Check("/no/such.wav").Trim());
+    }
+}
