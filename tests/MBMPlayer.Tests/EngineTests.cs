@@ -1,5 +1,4 @@
 using MBMPlayer.MBM;
-using MBMPlayer.Native;
 using static MBMPlayer.Tests.TestData;
 
 namespace MBMPlayer.Tests;
@@ -8,6 +7,7 @@ namespace MBMPlayer.Tests;
 /// The song engines: MBMEngine (the player's), MBMPlayerEngine and MBMPlayerEngineNative, on the
 /// emulib stand-in.
 /// </summary>
+[Collection("Console")]
 public class EngineTests
 {
     private const int FramesPerTick = 735;
@@ -97,11 +97,20 @@ public class EngineTests
     }
 
     [Fact]
-    public void A_kit_sample_plays_through_the_adpcm_voice_when_a_step_triggers_it()
+    public void A_kit_is_written_to_the_adpcm_ram_and_its_sample_plays_when_a_step_triggers_it()
     {
         // Sample 1 at frequency 30, volume 100, from the kit the header names, beside the song.
         byte[] song = Song([Pattern((0, Step((9, 30), (10, 100), (11, 0x10))))], [1], kit: "KIT");
-        using var engine = LoadEngine(song, ("KIT.MBK", Kit(64)));
+        MBMEngine engine = null!;
+        MBMDebug.Enabled = true;
+        string log;
+        try { log = CaptureConsole(() => engine = LoadEngine(song, ("KIT.MBK", Kit(64)))); }
+        finally { MBMDebug.Enabled = false; }
+        using var _ = engine;
+
+        // The engine reads the RAM back after the upload and again after the reset of Rewind.
+        Assert.Contains("[ADPCM] RAM verify (first 32 bytes): OK", log);
+        Assert.Contains("[ADPCM] After Rewind verify: OK", log);
         Assert.True(engine.HasSamples);
         Assert.Equal("KIT", engine.SampleKitName);
 
@@ -114,24 +123,6 @@ public class EngineTests
         using var muted = LoadEngine(song, ("KIT.MBK", Kit(64)));
         muted.SetChannelMute(14, true);
         Assert.Equal(0f, Peak(Play(muted, 10).Chips[0]));
-    }
-
-    [Fact]
-    public void Adpcm_data_written_to_the_y8950_ram_reads_back_equal()
-    {
-        byte[] data = Kit(300)[56..];
-        nint opl = EmuLib.OPL_new(EmuLib.OPL_CLOCK, 44100);
-        try
-        {
-            EmuLib.OPL_writeADPCMData(opl, 0, 0, (uint)data.Length, data);
-            var back = new byte[data.Length];
-            Assert.Equal((uint)data.Length, EmuLib.OPL_readADPCMData(opl, 0, (uint)back.Length, back));
-            Assert.Equal(data, back);
-        }
-        finally
-        {
-            EmuLib.OPL_delete(opl);
-        }
     }
 
     [Fact]

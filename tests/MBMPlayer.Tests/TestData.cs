@@ -29,6 +29,17 @@ internal static class TestData
         }
     }
 
+    /// <summary>What the action writes to the console. Tests that read the console share the "Console" collection.</summary>
+    public static string CaptureConsole(Action action)
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try { action(); }
+        finally { Console.SetOut(console); }
+        return output.ToString();
+    }
+
     public static string TempDir() => Directory.CreateTempSubdirectory("mbm-test").FullName;
 
     public static string WriteFile(string dir, string name, byte[] data)

@@ -8,17 +8,13 @@ namespace MBMPlayer.Tests;
 /// <summary>
 /// WavChecker, run through its own Main on float WAV files written by NAudio.
 /// </summary>
+[Collection("Console")]
 public class WavCheckerTests
 {
     private static string Check(string path)
     {
         var main = Assembly.Load("WavChecker").GetType("WavChecker")!.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try { main.Invoke(null, [new[] { path }]); }
-        finally { Console.SetOut(console); }
-        return output.ToString();
+        return CaptureConsole(() => main.Invoke(null, [new[] { path }]));
     }
 
     private static string WriteWav(float[] samples)
