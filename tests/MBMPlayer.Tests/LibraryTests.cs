@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using System.Xml.Linq;
-using MBMPlayer.Audio;
 using MBMPlayer.MBM;
 using static MBMPlayer.Tests.TestData;
 
@@ -100,15 +99,13 @@ public class LibraryTests
             string path = Extract(await http.GetByteArrayAsync(song.ArchiveUrl), song, dir);
 
             // As MainWindow.LoadFile plays a library entry: its rate, its kit, the recent list.
-            using var player = new AudioPlayer();
-            player.Load(path, false, false, null, false, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, false);
+            using var player = LoadPlayer(path);
             player.SetRefreshRate(song.Hertz);
             if (song.MbkFile != "")
                 Assert.True(player.LoadSampleKit(Path.Combine(dir, song.MbkFile + ".MBK")));
             SongStorage.AddRecent(song);
 
-            var provider = (MBMSampleProvider)typeof(AudioPlayer).GetField("_provider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
-            Assert.True(Peak(Render(provider, 1.0)) > 0.05f, song.Name);
+            Assert.True(Peak(Render(ProviderOf(player), 1.0)) > 0.05f, song.Name);
             Assert.Equal(song.Name.ToUpperInvariant(), player.TrackName);
             Assert.Equal(SongStorage.GetSongKey(song), SongStorage.GetSongKey(SongStorage.GetRecent()[0]));
         }

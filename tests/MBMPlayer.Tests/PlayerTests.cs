@@ -1,4 +1,3 @@
-using System.Reflection;
 using MBMPlayer.Audio;
 using static MBMPlayer.Tests.TestData;
 
@@ -10,17 +9,7 @@ namespace MBMPlayer.Tests;
 /// </summary>
 public class PlayerTests
 {
-    private static AudioPlayer Load(byte[] song)
-    {
-        var player = new AudioPlayer();
-        // Centred pans, as MainWindow.LoadFile passes them.
-        player.Load(WriteFile(TempDir(), "SONG.MBM", song), false, false, null, false,
-            0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, false);
-        return player;
-    }
-
-    private static MBMSampleProvider Provider(AudioPlayer player) =>
-        (MBMSampleProvider)typeof(AudioPlayer).GetField("_provider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
+    private static AudioPlayer Load(byte[] song) => LoadPlayer(WriteFile(TempDir(), "SONG.MBM", song));
 
     [Fact]
     public void Load_reports_the_songs_details()
@@ -39,7 +28,7 @@ public class PlayerTests
     {
         var second = Pattern((0, Step((12, 0x17))));  // tempo command: speed 2
         using var player = Load(Song([Pattern(), second], [1, 2], tempo: 4));
-        var provider = Provider(player);
+        var provider = ProviderOf(player);
 
         Render(provider, 0.5);
         Assert.Equal((0, 1, 21), (player.Position, player.CurrentPattern, player.Tempo));
@@ -75,12 +64,12 @@ public class PlayerTests
         player.MusicLeftMix = 0f;
         player.MusicRightMix = 1f;
 
-        float[] panned = Render(Provider(player), 0.3);
+        float[] panned = Render(ProviderOf(player), 0.3);
         Assert.Equal(0f, Peak(panned, 0));
         Assert.True(Peak(panned, 1) > 0.1f);
 
         player.MusicVolume = 0f;
-        Assert.Equal(0f, Peak(Render(Provider(player), 0.1), 1));
+        Assert.Equal(0f, Peak(Render(ProviderOf(player), 0.1), 1));
     }
 
     [Fact]
@@ -88,7 +77,7 @@ public class PlayerTests
     {
         var song = Song([Pattern((0, Step((0, 37))), (8, Step((0, 49))))], [1]);
         using var player = Load(song);
-        var provider = Provider(player);
+        var provider = ProviderOf(player);
 
         Render(provider, 0.1);
         int[] activity = player.GetChannelActivity();
@@ -110,7 +99,7 @@ public class PlayerTests
         {
             using var player = Load(Song([Pattern(), Pattern()], [1, 2], tempo: 2));
             player.SetRefreshRate(hz);
-            Render(Provider(player), 1.0);
+            Render(ProviderOf(player), 1.0);
             return player.Position * 16 + player.Step;
         }
 
@@ -124,7 +113,7 @@ public class PlayerTests
     {
         var song = Song([Pattern((0, Step((0, 37))), (8, Step((0, 49))))], [1], chipMode: 2, channelChips: 3);
         using var player = Load(song);
-        var provider = Provider(player);
+        var provider = ProviderOf(player);
 
         player.SetChipMode(1);  // MSX-Music
         Assert.Equal(1, player.GlobalChipMode);
@@ -151,7 +140,7 @@ public class PlayerTests
     public void Scopes_show_the_latest_output_and_each_chip_apart()
     {
         using var player = Load(Song([Pattern((0, Step((0, 37))))], [1], channelChips: 1));
-        float[] output = Render(Provider(player), 0.25);
+        float[] output = Render(ProviderOf(player), 0.25);
 
         float[] scope = player.GetScopeData(512);
         Assert.Equal(output[^1024..], scope);

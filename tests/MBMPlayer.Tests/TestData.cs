@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using MBMPlayer.Audio;
@@ -167,6 +168,18 @@ internal static class TestData
         }
         return d;
     }
+
+    /// <summary>Loads the song into a new AudioPlayer with centred pans, as MainWindow.LoadFile passes them.</summary>
+    public static AudioPlayer LoadPlayer(string path)
+    {
+        var player = new AudioPlayer();
+        player.Load(path, false, false, null, false, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, false);
+        return player;
+    }
+
+    /// <summary>The player's sample provider, which NAudio's playback thread would read.</summary>
+    public static MBMSampleProvider ProviderOf(AudioPlayer player) =>
+        (MBMSampleProvider)typeof(AudioPlayer).GetField("_provider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
 
     /// <summary>Renders about that long as NAudio's playback thread does, reading the provider in buffers of 2048 floats.</summary>
     public static float[] Render(MBMSampleProvider provider, double seconds)

@@ -1,5 +1,4 @@
 using System.Reflection;
-using MBMPlayer.Audio;
 using NAudio.Wave;
 using static MBMPlayer.Tests.TestData;
 
@@ -28,11 +27,8 @@ public class WavCheckerTests
     [Fact]
     public void It_reports_a_wav_with_sound_a_silent_one_and_a_missing_file()
     {
-        using var player = new AudioPlayer();
-        player.Load(WriteFile(TempDir(), "SONG.MBM", NoteSong(37)), false, false, null, false,
-            0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, 0.5f, false);
-        var provider = (MBMSampleProvider)typeof(AudioPlayer).GetField("_provider", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(player)!;
-        string sound = WriteWav(Render(provider, 0.5));
+        using var player = LoadPlayer(WriteFile(TempDir(), "SONG.MBM", NoteSong(37)));
+        string sound = WriteWav(Render(ProviderOf(player), 0.5));
         string silent = WriteWav(new float[20000]);
 
         string report = Check(sound);
