@@ -3,31 +3,33 @@ using MBMPlayer.Native;
 namespace MBMPlayer.Emulators;
 
 /// <summary>
-/// The YM2413 (OPLL, MSX-MUSIC) emulator of emulib, as MBMPlayerEngine drives it.
+/// The MSX-MUSIC part of MBMPlayerEngine, played on emulib's OPL set to the YM3812 (OPL2), since
+/// its only caller writes the YM2413 voices in the OPL2 register layout (0xA0/0xB0 notes, 0xBD rhythm).
 /// </summary>
 public class Emu2413 : IDisposable
 {
-    private nint _opll;
+    private nint _opl;
 
     public Emu2413(uint clock, uint sampleRate)
     {
-        _opll = EmuLib.OPLL_new(clock, sampleRate);
-        if (_opll == nint.Zero)
-            throw new InvalidOperationException("Failed to create the OPLL emulator. Make sure emulib.dll is available.");
+        _opl = EmuLib.OPL_new(clock, sampleRate);
+        if (_opl == nint.Zero)
+            throw new InvalidOperationException("Failed to create the OPL emulator. Make sure emulib.dll is available.");
+        EmuLib.OPL_setChipType(_opl, EmuLib.OPL_TYPE_YM3812);
     }
 
-    public void Reset() => EmuLib.OPLL_reset(_opll);
+    public void Reset() => EmuLib.OPL_reset(_opl);
 
-    public void WriteReg(uint reg, byte data) => EmuLib.OPLL_writeReg(_opll, reg, data);
+    public void WriteReg(uint reg, byte data) => EmuLib.OPL_writeReg(_opl, reg, data);
 
     /// <summary>Writes the next left and right samples, in the 16-bit range, to output[0] and output[1].</summary>
-    public void CalcStereo(int[] output) => EmuLib.OPLL_calcStereo(_opll, output);
+    public void CalcStereo(int[] output) => EmuLib.OPL_calcStereo(_opl, output);
 
     public void Dispose()
     {
-        if (_opll == nint.Zero) return;
-        EmuLib.OPLL_delete(_opll);
-        _opll = nint.Zero;
+        if (_opl == nint.Zero) return;
+        EmuLib.OPL_delete(_opl);
+        _opl = nint.Zero;
         GC.SuppressFinalize(this);
     }
 }

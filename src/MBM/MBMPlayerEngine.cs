@@ -1046,7 +1046,7 @@ public class MBMPlayerEngine : IDisposable
         {
             // Drum sets are 1-based, so set 1 reads row 0. The high byte is masked to 0x1F, which
             // keeps bit 5 clear, so these writes never key a drum. Drums are keyed only through
-            // 0x0E in PlayMusicDrum.
+            // 0xBD in PlayMusicDrum.
             ushort frequency = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - 6]);
             byte baseAddr = MBMConstants.AudioRegisterData[i].Item1;
             WriteOPLL(baseAddr, (byte)(frequency & 0xFF));
@@ -1085,8 +1085,8 @@ public class MBMPlayerEngine : IDisposable
             // The low five bits select the drums. The register is written with bit 5 clear and
             // then set, so every step gives a fresh hit.
             psgByte &= 0x1F;
-            WriteOPLL(0x0E, psgByte);
-            WriteOPLL(0x0E, (byte)(psgByte | 0x20));
+            WriteOPLL(0xBD, psgByte);
+            WriteOPLL(0xBD, (byte)(psgByte | 0x20));
         }
     }
 

@@ -7,7 +7,7 @@
  *
  * Only the functions that src/Native/EmuLib.cs calls are here, with its signatures.
  * Voice indices: 0-8 the FM channels; OPLL 9-13 the rhythm drums (BD 9, HH 10, SD 11, TOM 12,
- * CYM 13); OPL 9-15 the ADPCM voice.
+ * CYM 13); OPL 6-8 its rhythm drums (BD 6, SD and HH 7, TOM and CYM 8), 9-15 the ADPCM voice.
  */
 #include <math.h>
 #include <stdint.h>
@@ -18,6 +18,7 @@
 #define ADPCM_RAM (256 * 1024)
 #define TONE_LEVEL 3000.0
 #define DRUM_LEVEL 4000.0
+#define ADPCM_LEVEL 4000.0
 
 typedef struct {
     uint32_t clk, rate;
@@ -112,25 +113,38 @@ void OPLL_reset(void *opll) { reset(opll); }
 void OPLL_setPan(void *opll, uint32_t ch, uint8_t pan) { set_pan(opll, ch, (pan & 2) ? 1.0f : 0.0f, (pan & 1) ? 1.0f : 0.0f); }
 void OPLL_setPanFine(void *opll, uint32_t ch, const float pan[2]) { set_pan(opll, ch, pan[0], pan[1]); }
 
-/* Drum key bits of 0x0E (4..0: BD, SD, TOM, CYM, HH) and their voice indices. */
-static const int drum_voice[5] = { 10, 13, 12, 11, 9 }; /* bit 0 HH .. bit 4 BD */
+/* The rhythm register of both chips (OPLL 0x0E, OPL 0xBD): bit 5 rhythm mode, 4..0 BD, SD, TOM,
+ * CYM, HH. A drum sounds only while rhythm mode is on; a key going from 0 to 1 starts it. */
+static void write_rhythm(chip *c, uint8_t data)
+{
+    uint8_t keys = (data & 0x20) ? (data & 0x1F) : 0;
+    for (int b = 0; b < 5; b++)
+        if ((keys & (1 << b)) && !(c->drum_keys & (1 << b))) c->drum_env[b] = 1.0;
+    c->drum_keys = keys;
+}
+
+/* The decaying noise bursts of the drums, each through its voice index (bit 0 HH .. bit 4 BD). */
+static void mix_drums(chip *c, const int drum_voice[5], double out[2])
+{
+    double decay = exp(-1.0 / (0.08 * c->rate)); /* about 80 ms */
+    for (int b = 0; b < 5; b++) {
+        if (c->drum_env[b] < 1e-4) continue;
+        mix(c, drum_voice[b], noise(c) * DRUM_LEVEL * c->drum_env[b], out);
+        c->drum_env[b] *= decay;
+    }
+}
 
 void OPLL_writeReg(void *opll, uint32_t reg, uint8_t data)
 {
     chip *c = opll;
     reg &= 0xFF;
     c->reg[reg] = data;
-    if (reg == 0x0E) {
-        /* A drum sounds only while rhythm mode (bit 5) is on; a key going from 0 to 1 starts it. */
-        uint8_t keys = (data & 0x20) ? (data & 0x1F) : 0;
-        for (int b = 0; b < 5; b++)
-            if ((keys & (1 << b)) && !(c->drum_keys & (1 << b))) c->drum_env[b] = 1.0;
-        c->drum_keys = keys;
-    }
+    if (reg == 0x0E) write_rhythm(c, data);
 }
 
 void OPLL_calcStereo(void *opll, int32_t *output)
 {
+    static const int drum_voice[5] = { 10, 13, 12, 11, 9 };
     chip *c = opll;
     double out[2] = { 0, 0 };
     int rhythm = (c->reg[0x0E] & 0x20) != 0;
@@ -140,12 +154,7 @@ void OPLL_calcStereo(void *opll, int32_t *output)
         unsigned fnum = c->reg[0x10 + ch] | ((hi & 1u) << 8);
         mix(c, ch, tone(c, ch, fnum, (hi >> 1) & 7, 19, 3.0 * (c->reg[0x30 + ch] & 0x0F)), out);
     }
-    double decay = exp(-1.0 / (0.08 * c->rate)); /* about 80 ms */
-    for (int b = 0; b < 5; b++) {
-        if (c->drum_env[b] < 1e-4) continue;
-        mix(c, drum_voice[b], noise(c) * DRUM_LEVEL * c->drum_env[b], out);
-        c->drum_env[b] *= decay;
-    }
+    mix_drums(c, drum_voice, out);
     store(out, output);
 }
 
@@ -165,6 +174,7 @@ void OPL_writeReg(void *opl, uint32_t reg, uint8_t data)
     reg &= 0xFF;
     uint8_t before = c->reg[reg];
     c->reg[reg] = data;
+    if (reg == 0xBD) write_rhythm(c, data);
     if (reg == 0x07 && (data & 0x80) && !(before & 0x80)) {
         c->adpcm_pos = (uint32_t)(c->reg[0x09] | (c->reg[0x0A] << 8)) * 16u;
         c->adpcm_end = ((uint32_t)(c->reg[0x0B] | (c->reg[0x0C] << 8)) + 1u) * 16u;
@@ -214,9 +224,11 @@ static void adpcm_nibble(chip *c)
 
 void OPL_calcStereo(void *opl, int32_t *output)
 {
+    static const int drum_voice[5] = { 7, 8, 8, 7, 6 };
     chip *c = opl;
     double out[2] = { 0, 0 };
-    for (int ch = 0; ch < 9; ch++) {
+    int rhythm = (c->reg[0xBD] & 0x20) != 0;
+    for (int ch = 0; ch < (rhythm ? 6 : 9); ch++) {
         uint8_t hi = c->reg[0xB0 + ch];
         if (!(hi & 0x20)) continue;
         unsigned fnum = c->reg[0xA0 + ch] | ((hi & 3u) << 8);
@@ -227,7 +239,8 @@ void OPL_calcStereo(void *opl, int32_t *output)
         unsigned delta_n = c->reg[0x10] | (c->reg[0x11] << 8);
         c->adpcm_frac += delta_n / 65536.0 * (c->clk / 72.0) / c->rate;
         while (c->adpcm_frac >= 1.0 && c->adpcm_on) { adpcm_nibble(c); c->adpcm_frac -= 1.0; }
-        mix(c, 9, c->adpcm_acc * (c->reg[0x12] / 256.0), out);
+        mix(c, 9, c->adpcm_acc / 32768.0 * ADPCM_LEVEL * (c->reg[0x12] / 256.0), out);
     }
+    mix_drums(c, drum_voice, out);
     store(out, output);
 }

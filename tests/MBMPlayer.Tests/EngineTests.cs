@@ -197,14 +197,15 @@ public class EngineTests
 
     /// <summary>
     /// Channel 1 plays C-4 (about 131 Hz) at position 0 and C-5 (about 262 Hz) at position 1, and
-    /// a bass drum at the last steps: each note holds its own pitch more strongly than the other,
-    /// and the drum brings the broad sound of noise.
+    /// a bass drum at the last steps: each note holds its own pitch more strongly than the other
+    /// or a low drone, and the drum brings the broad sound of noise.
     /// </summary>
-    private static void AssertPlaysOctaveAndDrum(Action<string> load, Func<bool> update, Action<float[], int> generate, byte tempo)
+    private static void AssertPlaysOctaveAndDrum(Action<string> load, Func<bool> update, Action<float[], int> generate, byte tempo,
+        byte channelChips = 3)
     {
         var c5 = Pattern((0, Step((0, 49))), (14, Step((11, 1))));
         load(WriteFile(TempDir(), "OCTAVE.MBM", Song([Pattern((0, Step((0, 37)))), c5], [1, 2],
-            channelChips: 3, tempo: tempo, drumMode: true, drumSetup: [0x10])));
+            channelChips: channelChips, tempo: tempo, drumMode: true, drumSetup: [0x10])));
 
         // At speed 2 a step is fetched every other tick from tick 1, and played on the next.
         float[] output = RenderTicks(update, generate, 70);
@@ -212,15 +213,16 @@ public class EngineTests
 
         Assert.True(Strength(output, c4From, c4To, 131) > 0.01);
         Assert.True(Strength(output, c4From, c4To, 131) > 5 * Strength(output, c4From, c4To, 262));
+        Assert.True(Strength(output, c4From, c4To, 131) > 5 * Strength(output, c4From, c4To, 24));
         Assert.True(Strength(output, c5From, c5To, 262) > 5 * Strength(output, c5From, c5To, 131));
         Assert.True(Strength(output, 62 * FramesPerTick, 70 * FramesPerTick, 5000) > 10 * Strength(output, c5From, c5To, 5000));
     }
 
     [Fact]
-    public void MBMPlayerEngine_plays_the_notes_at_their_pitch_and_the_drums()
+    public void MBMPlayerEngine_plays_the_msx_music_notes_at_their_pitch_and_the_drums()
     {
         using var engine = new MBMPlayerEngine();
-        AssertPlaysOctaveAndDrum(engine.Load, engine.Update, engine.GenerateSamples, tempo: 15);  // speed 17 - 15
+        AssertPlaysOctaveAndDrum(engine.Load, engine.Update, engine.GenerateSamples, tempo: 15, channelChips: 2);  // speed 17 - 15
         Assert.Equal("TEST SONG", engine.TrackName);
     }
 

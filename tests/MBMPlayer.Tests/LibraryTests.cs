@@ -105,7 +105,10 @@ public class LibraryTests
                 Assert.True(player.LoadSampleKit(Path.Combine(dir, song.MbkFile + ".MBK")));
             SongStorage.AddRecent(song);
 
-            Assert.True(Peak(Render(ProviderOf(player), 1.0)) > 0.05f, song.Name);
+            float[] output = Render(ProviderOf(player), 1.0);
+            Assert.True(Peak(output) > 0.05f, song.Name);
+            // Samples from a kit sound at the level of the other voices: the mix is not clipped.
+            Assert.True(output.Count(v => Math.Abs(v) >= 1f) < output.Length / 100, song.Name);
             Assert.Equal(song.Name.ToUpperInvariant(), player.TrackName);
             Assert.Equal(SongStorage.GetSongKey(song), SongStorage.GetSongKey(SongStorage.GetRecent()[0]));
         }
