@@ -234,9 +234,10 @@ namespace MBMPlayer.MBM
 			// Edit mode and regular mode have a different base offset for patterns
 			int baseOffset = IsEditMode ? 0x241 : ((0x178) + Header.SongLength + 1);
 			// 0x178 is the regular header size (376 bytes), so the regular base is where the
-			// position table ends: a song length of 10 gives 0x178 + 11 = 0x183. Addresses below
-			// the base or past the data yield an empty result.
-			int patternOffset = PatternAddresses[patternNumber - 1] - baseOffset;
+			// position table ends: a song length of 10 gives 0x178 + 11 = 0x183. PatternData starts
+			// after the address table, two bytes a pattern further on. Addresses below the data or
+			// past it yield an empty result.
+			int patternOffset = PatternAddresses[patternNumber - 1] - baseOffset - PatternAddresses.Length * 2;
 
 			// Ensure a valid offset
 			if (patternOffset < 0 || patternOffset >= PatternData.Length)

@@ -471,7 +471,8 @@ public class MBMEngine : IDisposable
         _transposeValue = DefaultTranspose;
         _speed = _header.StartTempo;
         // A tempo of 0 would give a zero speed, and the counter check in Update would then never
-        // reach the fetch branch, so speed is at least 1.
+        // reach the fetch branch, so speed is at least 1. At speed 1 each tick plays a step and
+        // then fetches the next.
         if (_speed < 1) _speed = 1;
         // Starting the counter at _speed - 1 makes the first Update() fetch the first step.
         // _position at 255 and _step at 15 make that fetch wrap to step 0 and call NextPosition.
@@ -580,7 +581,7 @@ public class MBMEngine : IDisposable
             if (_stepBuffer[12] != 0)
                 ProcessCommand();
         }
-        else if (_speedCount == _speed - 1)
+        if (_speedCount == _speed - 1)
         {
             // Step 15 wraps to 0 and moves to the next position. A pattern-end command sets _step
             // to MaxStep, so the following fetch moves to the next position.

@@ -222,26 +222,23 @@ namespace MBMPlayer.MBM
                 // transpose or drum-set change therefore only affects later steps.
                 if (_stepBuffer[12] != 0) ProcessCommand();
             }
-            else
+            // Pre-load next step one tick early; at speed 1 this follows the step played above.
+            if (_speedCount == _speed - 1)
             {
-                // Pre-load next step one tick early
-                if (_speedCount == _speed - 1)
+                // The step and position move a tick before the step executes. A step number of
+                // 16 wraps to 0 and moves to the next song position.
+                _step++;
+                if (_step > 15) { _step = 0; NextSongPosition(); }
+                DecrunchNextStep();
+                for (int h = 0; h < 9; h++)
                 {
-                    // The step and position move a tick before the step executes. A step number of
-                    // 16 wraps to 0 and moves to the next song position.
-                    _step++;
-                    if (_step > 15) { _step = 0; NextSongPosition(); }
-                    DecrunchNextStep();
-                    for (int h = 0; h < 9; h++)
+                    // Only note codes 1–96 are precomputed. Any running bend or modulation on
+                    // the channel stops so that it does not alter the new frequency.
+                    if (_stepBuffer[h] != 0 && _stepBuffer[h] <= 96)
                     {
-                        // Only note codes 1–96 are precomputed. Any running bend or modulation on
-                        // the channel stops so that it does not alter the new frequency.
-                        if (_stepBuffer[h] != 0 && _stepBuffer[h] <= 96)
-                        {
-                            _statusTable[h].FrequencyMode = 0;
-                            if (IsAudioChannelActive(h)) PlayEventAudio(h);
-                            if (IsMusicChannelActive(h)) PlayEventMusic(h);
-                        }
+                        _statusTable[h].FrequencyMode = 0;
+                        if (IsAudioChannelActive(h)) PlayEventAudio(h);
+                        if (IsMusicChannelActive(h)) PlayEventMusic(h);
                     }
                 }
             }
@@ -374,9 +371,9 @@ namespace MBMPlayer.MBM
         }
 
         /// <summary>
-        /// The OPL side uses twice the table value minus one, plus twice the reverb offset. A carry
-        /// out of the low byte goes into the high byte. Example: a table value of 0x0157 gives
-        /// 0x02AD.
+        /// The OPL side uses twice the table value minus one, plus twice the signed reverb offset.
+        /// A carry out of the low byte goes into the high byte, and a borrow comes from it. Example:
+        /// a table value of 0x0157 gives 0x02AD.
         /// </summary>
         private void PlayEventAudio(int channel)
         {
@@ -386,7 +383,7 @@ namespace MBMPlayer.MBM
             if (note >= 1 && note <= MBMConstants.FrequencyTable.Length)
             {
                 ushort freq = (ushort)(MBMConstants.FrequencyTable[note - 1] * 2 - 1);
-                int freqLow = (freq & 0xFF) + _statusTable[channel].ReverbValue * 2;
+                int freqLow = (freq & 0xFF) + (sbyte)_statusTable[channel].ReverbValue * 2;
                 _statusTable[channel].Audio.NextFrequencyLow = (byte)freqLow;
                 _statusTable[channel].Audio.NextFrequencyHigh = (byte)((freq >> 8) + (freqLow >> 8));
             }
@@ -530,6 +527,7 @@ namespace MBMPlayer.MBM
         {
             int noteOffset = _stepBuffer[channel] - 189;
             _statusTable[channel].Audio.LastNote = (byte)(_statusTable[channel].Audio.LastNote + noteOffset);
+            _statusTable[channel].Music.LastNote = (byte)(_statusTable[channel].Music.LastNote + noteOffset);
             if (IsAudioChannelActive(channel))
             {
                 byte reg = MBMConstants.AudioRegisterData[channel].Item1;
@@ -590,6 +588,7 @@ namespace MBMPlayer.MBM
             // instruments are left unchanged.
             if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
             {
+                brightness = _stepBuffer[channel] - 224;
                 brightness += _statusTable[channel].Music.Brightness & 0x3F;
                 brightness += _statusTable[channel].Music.Brightness & 0xC0;
                 _statusTable[channel].Music.Brightness = (byte)brightness;
@@ -618,6 +617,7 @@ namespace MBMPlayer.MBM
             }
             if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
             {
+                brightness = _stepBuffer[channel] - 230;
                 brightness += _statusTable[channel].Music.Brightness & 0x3F;
                 brightness += _statusTable[channel].Music.Brightness & 0xC0;
                 _statusTable[channel].Music.Brightness = (byte)brightness;

@@ -195,7 +195,8 @@ public class MBMPlayerEngine : IDisposable
 
         // The step advances on the frame where _speedCount reaches _speed - 1, and only pitches
         // are computed then. That step's events fire on the next frame, when the count reaches
-        // _speed. With _speed 5 this is frame 4 and then frame 5 of each cycle.
+        // _speed. With _speed 5 this is frame 4 and then frame 5 of each cycle. With _speed 1 the
+        // step advances on every frame, right after the previous step's events.
         if (_speedCount >= _speed)
         {
             _speedCount = 0;
@@ -215,7 +216,7 @@ public class MBMPlayerEngine : IDisposable
             if (_stepBuffer[12] != 0)
                 ProcessCommand();
         }
-        else if (_speedCount == _speed - 1)
+        if (_speedCount == _speed - 1)
         {
             _step++;
             if (_step > 15)
@@ -618,6 +619,7 @@ public class MBMPlayerEngine : IDisposable
         int offset = _stepBuffer[channel] - 189;
 
         _statusTable[channel].Audio.LastNote += (byte)offset;
+        _statusTable[channel].Music.LastNote += (byte)offset;
 
         if (IsAudioChannelActive(channel))
         {
@@ -687,6 +689,7 @@ public class MBMPlayerEngine : IDisposable
         if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
         {
             // Calculate and apply brightness modification for music channel
+            brightnessOffset = _stepBuffer[channel] - 224;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0xC0;
             _statusTable[channel].Music.Brightness = (byte)brightnessOffset;
@@ -718,6 +721,7 @@ public class MBMPlayerEngine : IDisposable
         if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
         {
             // Calculate and apply brightness modification for music channel
+            brightnessOffset = _stepBuffer[channel] - 230;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0xC0;
             _statusTable[channel].Music.Brightness = (byte)brightnessOffset;

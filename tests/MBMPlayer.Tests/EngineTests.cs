@@ -167,6 +167,11 @@ public class EngineTests
         Assert.True(file.IsEditMode);
         Assert.Equal(("EDIT SONG", 1, 201), (file.Header.TrackName, (int)file.Header.SongLength, file.PositionTable.Length));
         Assert.True(TickPeak(Play(engine, 10).Mix, 5, 10) > 0.01f);
+
+        // A pattern's bytes start with its first step: C-4, then a run of 12 empty slots.
+        var regular = MBMFile.Load(WriteFile(TempDir(), "SONG.MBM", Song([Pattern((0, Step((0, 37))))], [1, 1])));
+        Assert.Equal([37, 254], regular.GetPatternData(1)[..2]);
+        Assert.Equal([37, 254], file.GetPatternData(1)[..2]);
     }
 
     [Fact]
@@ -218,12 +223,35 @@ public class EngineTests
         Assert.True(Strength(output, 62 * FramesPerTick, 70 * FramesPerTick, 5000) > 10 * Strength(output, c5From, c5To, 5000));
     }
 
+    /// <summary>
+    /// C-4 on the MSX-MUSIC chip alone, linked up by 7 semitones (code 196) at step 4: from then on
+    /// G-4 (about 196 Hz) sounds, not C-4.
+    /// </summary>
+    private static void AssertLinksTheMusicNote(Action<string> load, Func<bool> update, Action<float[], int> generate, byte tempo)
+    {
+        load(WriteFile(TempDir(), "LINK.MBM", Song([Pattern((0, Step((0, 37))), (4, Step((0, 196))))], [1],
+            channelChips: 2, tempo: tempo)));
+        float[] output = RenderTicks(update, generate, 30);
+        int from = 14 * FramesPerTick, to = 30 * FramesPerTick;
+        Assert.True(Strength(output, from, to, 196) > 5 * Strength(output, from, to, 131));
+    }
+
+    /// <summary>At a speed of 1 every tick fetches a step, so 20 ticks reach step 3 of position 1.</summary>
+    private static void AssertStepsEveryTick(Action<string> load, Func<bool> update, Func<(int, int)> positionAndStep, byte tempo)
+    {
+        load(WriteFile(TempDir(), "FAST.MBM", Song([Pattern(), Pattern()], [1, 2], tempo: tempo)));
+        for (int t = 0; t < 20; t++) update();
+        Assert.Equal((1, 3), positionAndStep());
+    }
+
     [Fact]
     public void MBMPlayerEngine_plays_the_msx_music_notes_at_their_pitch_and_the_drums()
     {
         using var engine = new MBMPlayerEngine();
         AssertPlaysOctaveAndDrum(engine.Load, engine.Update, engine.GenerateSamples, tempo: 15, channelChips: 2);  // speed 17 - 15
         Assert.Equal("TEST SONG", engine.TrackName);
+        AssertLinksTheMusicNote(engine.Load, engine.Update, engine.GenerateSamples, tempo: 15);
+        AssertStepsEveryTick(engine.Load, engine.Update, () => (engine.Position, engine.Step), tempo: 16);
     }
 
     [Fact]
@@ -231,5 +259,15 @@ public class EngineTests
     {
         using var engine = new MBMPlayerEngineNative();
         AssertPlaysOctaveAndDrum(engine.Load, engine.Update, engine.GenerateSamples, tempo: 2);
+        AssertLinksTheMusicNote(engine.Load, engine.Update, engine.GenerateSamples, tempo: 2);
+        AssertStepsEveryTick(engine.Load, engine.Update, () => (engine.Position, engine.Step), tempo: 1);
+
+        // A reverb of -3 (code 224) lowers the next C-4 on the MSX-AUDIO chip a little (to about
+        // 129 Hz), borrowing from the high byte rather than jumping to about 323 Hz.
+        engine.Load(WriteFile(TempDir(), "REVERB.MBM", Song([Pattern((0, Step((0, 224))), (1, Step((0, 37))))], [1],
+            channelChips: 1, tempo: 2)));
+        float[] output = RenderTicks(engine.Update, engine.GenerateSamples, 30);
+        int from = 10 * FramesPerTick, to = 30 * FramesPerTick;
+        Assert.True(Strength(output, from, to, 129) > 5 * Strength(output, from, to, 323));
     }
 }
