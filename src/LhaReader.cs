@@ -29,7 +29,8 @@ namespace MBMPlayer
 
             int position0 = 0;
             var result = new List<LhaEntry>();
-            while (data.Length - position0 >= 24)
+            // A header size byte of 0 marks the end of the archive; any padding after it is not read.
+            while (data.Length - position0 >= 24 && data[position0] != 0)
             {
                 int level = U8(position0 + 20);
                 if (level > 3) throw new InvalidDataException("LHA: unknown header level " + level);
@@ -282,6 +283,8 @@ namespace MBMPlayer
             while (b.outputPos < b.length)
             {
                 int blocksize = ReadBits(16, ref b);
+                // Data that ends early reads as zero bits, and a block of no symbols would never end.
+                if (blocksize == 0) throw new InvalidDataException("LHA: corrupt data");
 
                 // Clear code tree with 0's
                 { int x2 = codeTreeCount; while (x2-- > 0) codeTreeLengths[x2] = 0; }

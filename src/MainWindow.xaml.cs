@@ -791,7 +791,10 @@ public partial class MainWindow : Window
                 // If the player reports nothing loaded, the current file is loaded again before
                 // playing.
                 if (!_audioPlayer.IsLoaded)
+                {
+                    _pendingSongEntry = _currentSongEntry;
                     LoadFile(_currentFile);
+                }
                 _audioPlayer.Play();
                 _updateTimer.Start();
             }
@@ -887,6 +890,8 @@ public partial class MainWindow : Window
         if (_audioPlayer.HasFinished && _currentFile != null)
         {
             _audioPlayer.Stop();
+            // A library song reloads with its own entry: its rate, its kit and its favourite.
+            _pendingSongEntry = _currentSongEntry;
             LoadFile(_currentFile);
             _audioPlayer.Play();
             _updateTimer.Start();
@@ -1689,9 +1694,10 @@ public partial class MainWindow : Window
                 var a = LhaReader.Read(File.ReadAllBytes(archivePath)).First(e => e.Name == selectedDsk);
                 File.WriteAllBytes(dskPath, LhaReader.Unpack(a));
             }
-            // Builds the status from what HandleDskFile left, with the archive name appended.
-            HandleDskFile(dskPath);
-            StatusText.Text = $"Loaded: {StatusText.Text?.Replace("Loaded: ", "")} (from {System.IO.Path.GetFileName(archivePath)})";
+            // Builds the status from what HandleDskFile left, with the archive name appended, once
+            // it has loaded a song: a cancelled choice or a failure leaves its own text.
+            if (HandleDskFile(dskPath))
+                StatusText.Text = $"Loaded: {StatusText.Text?.Replace("Loaded: ", "")} (from {System.IO.Path.GetFileName(archivePath)})";
         }
         catch (Exception ex)
         {
@@ -1708,14 +1714,14 @@ public partial class MainWindow : Window
         }
     }
 
-    private void HandleDskFile(string dskPath)
+    private bool HandleDskFile(string dskPath)
     {
         try
         {
             if (!MBM.DskReader.IsDskFile(dskPath))
             {
                 MessageBox.Show("Not a valid MSX disk image.\nExpected a 360KB or 720KB .dsk file.", "Invalid Disk Image", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
+                return false;
             }
 
             var dsk = new MBM.DskReader(File.ReadAllBytes(dskPath));
@@ -1724,7 +1730,7 @@ public partial class MainWindow : Window
             if (mbmFiles.Count == 0)
             {
                 MessageBox.Show("No MBM files found in this disk image.", "No MBM Files", MessageBoxButton.OK, MessageBoxImage.Warning);
-                return;
+                return false;
             }
 
             string selectedFile;
@@ -1735,7 +1741,7 @@ public partial class MainWindow : Window
             else
             {
                 var dialog = new DskFileSelectWindow(mbmFiles) { Owner = this };
-                if (dialog.ShowDialog() != true || dialog.SelectedFileName == null) return;
+                if (dialog.ShowDialog() != true || dialog.SelectedFileName == null) return false;
                 selectedFile = dialog.SelectedFileName;
             }
 
@@ -1759,11 +1765,13 @@ public partial class MainWindow : Window
 
             LoadFile(tempPath);
             StatusText.Text = $"Loaded: {selectedFile} (from {System.IO.Path.GetFileName(dskPath)})";
+            return true;
         }
         catch (Exception ex)
         {
             StatusText.Text = $"Error: {ex.Message}";
             MessageBox.Show($"Failed to read disk image:\n{ex.Message}", "DSK Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
         }
     }
 
@@ -1892,6 +1900,8 @@ public partial class MainWindow : Window
         }
         finally
         {
+            // An entry that no load took up must not reach the next file opened.
+            _pendingSongEntry = null;
             LibraryButton.IsEnabled = true;
         }
     }
@@ -2008,8 +2018,8 @@ public partial class MainWindow : Window
                 File.WriteAllBytes(dskPath, LhaReader.Unpack(entry));
             }
 
-            HandleDskFileForSong(dskPath, mbmFileName);
-            StatusText.Text = $"Loaded: {mbmFileName} (from {dskName}, online library)";
+            if (HandleDskFileForSong(dskPath, mbmFileName))
+                StatusText.Text = $"Loaded: {mbmFileName} (from {dskName}, online library)";
         }
         catch (Exception ex)
         {
@@ -2030,12 +2040,12 @@ public partial class MainWindow : Window
     /// Like HandleDskFile, but the song is chosen by exact name with no dialog. Exceptions
     /// propagate to the caller's catch.
     /// </summary>
-    private void HandleDskFileForSong(string dskPath, string mbmFileName)
+    private bool HandleDskFileForSong(string dskPath, string mbmFileName)
     {
         if (!MBM.DskReader.IsDskFile(dskPath))
         {
             MessageBox.Show("Not a valid MSX disk image.", "Invalid Disk Image", MessageBoxButton.OK, MessageBoxImage.Error);
-            return;
+            return false;
         }
 
         var dsk = new MBM.DskReader(File.ReadAllBytes(dskPath));
@@ -2045,7 +2055,7 @@ public partial class MainWindow : Window
         if (matchFile == null)
         {
             MessageBox.Show($"Could not find {mbmFileName} in disk image.", "Extract Error", MessageBoxButton.OK, MessageBoxImage.Error);
-            return;
+            return false;
         }
 
         CleanupDskTempFiles();
@@ -2065,5 +2075,6 @@ public partial class MainWindow : Window
         }
 
         LoadFile(tempPath);
+        return true;
     }
 }

@@ -20,7 +20,8 @@ class WavChecker
         int maxVal = 0;
         int minVal = 0;
 
-        for (int i = 44; i < bytes.Length - 3; i += 4)
+        // Each step reads one stereo frame: a left and a right float.
+        for (int i = 44; i < bytes.Length - 3; i += 8)
         {
             float leftSample = BitConverter.ToSingle(bytes, i);
             float rightSample = i + 8 <= bytes.Length ? BitConverter.ToSingle(bytes, i + 4) : 0;

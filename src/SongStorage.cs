@@ -55,11 +55,12 @@ public static class SongStorage
     public static string GetSongKey(SongEntry song) =>
         $"{song.ArchiveUrl}|{song.DskName}|{song.FileName}";
 
-    public static List<SongEntry> GetFavorites() => LoadList(FavoritesPath);
+    public static List<SongEntry> GetFavorites() => LoadList(FavoritesPath) ?? new List<SongEntry>();
 
     public static void AddFavorite(SongEntry song)
     {
         var list = LoadList(FavoritesPath);
+        if (list == null) return;
         var key = GetSongKey(song);
         // Adding a song that is already a favourite leaves the file untouched, so the list never
         // holds duplicate keys.
@@ -71,6 +72,7 @@ public static class SongStorage
     public static void RemoveFavorite(SongEntry song)
     {
         var list = LoadList(FavoritesPath);
+        if (list == null) return;
         var key = GetSongKey(song);
         list.RemoveAll(s => GetSongKey(s) == key);
         SaveList(FavoritesPath, list);
@@ -80,14 +82,15 @@ public static class SongStorage
     {
         var list = LoadList(FavoritesPath);
         var key = GetSongKey(song);
-        return list.Any(s => GetSongKey(s) == key);
+        return list?.Any(s => GetSongKey(s) == key) == true;
     }
 
-    public static List<SongEntry> GetRecent() => LoadList(RecentPath);
+    public static List<SongEntry> GetRecent() => LoadList(RecentPath) ?? new List<SongEntry>();
 
     public static void AddRecent(SongEntry song)
     {
         var list = LoadList(RecentPath);
+        if (list == null) return;
         var key = GetSongKey(song);
         // Removing the old copy before inserting moves a replayed song to the front instead of
         // listing it twice.
@@ -134,9 +137,10 @@ public static class SongStorage
     }
 
     /// <summary>
-    /// Read failures and a JSON null both yield an empty list, so callers never get null.
+    /// A missing file and a JSON null yield an empty list. A file that can't be read or parsed
+    /// yields null, so that no change is saved over the entries it holds.
     /// </summary>
-    private static List<SongEntry> LoadList(string path)
+    private static List<SongEntry>? LoadList(string path)
     {
         try
         {
@@ -146,7 +150,7 @@ public static class SongStorage
                 return JsonSerializer.Deserialize<List<SongEntry>>(json) ?? new List<SongEntry>();
             }
         }
-        catch { }
+        catch { return null; }
         return new List<SongEntry>();
     }
 

@@ -89,7 +89,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public void A_broken_lzh_archive_or_an_unknown_method_is_refused()
+    public async Task A_broken_lzh_archive_or_an_unknown_method_is_refused()
     {
         byte[] archive = Fixture("stored.lzh");
         Assert.Throws<InvalidDataException>(() => LhaReader.Read(archive[..100]));
@@ -98,6 +98,11 @@ public class ReaderTests
         entry.PackMethod = "-lzs-";
         var error = Assert.Throws<InvalidDataException>(() => LhaReader.Unpack(entry));
         Assert.Contains("unsupported pack method", error.Message);
+
+        // Packed data cut short reads on as zero bits: it is refused rather than decoded forever.
+        var truncated = LhaReader.Read(Fixture("level1.lzh"))[0];
+        truncated.Data = truncated.Data[..27];
+        await Assert.ThrowsAsync<InvalidDataException>(() => Task.Run(() => LhaReader.Unpack(truncated)).WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
