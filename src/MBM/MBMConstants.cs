@@ -206,9 +206,9 @@ public static class MBMConstants
 
     /// <summary>
     /// Register data for Audio playback mode
-    /// Each tuple: (Register, SourceIndex)
+    /// Each tuple: (FrequencyRegister, VolumeRegister)
     /// </summary>
-    public static readonly (byte Register, byte SourceIndex)[] AudioRegisterData = new (byte, byte)[]
+    public static readonly (byte FrequencyRegister, byte VolumeRegister)[] AudioRegisterData = new (byte, byte)[]
     {
         (0xA0, 0x43), // Ch 0
         (0xA1, 0x44), // Ch 1
@@ -223,9 +223,9 @@ public static class MBMConstants
 
     /// <summary>
     /// Register data for Music playback mode
-    /// Each tuple: (Register, SourceIndex)
+    /// Each tuple: (FrequencyRegister, VolumeRegister)
     /// </summary>
-    public static readonly (byte Register, byte SourceIndex)[] MusicRegisterData = new (byte, byte)[]
+    public static readonly (byte FrequencyRegister, byte VolumeRegister)[] MusicRegisterData = new (byte, byte)[]
     {
         (0x10, 0x30), // Ch 0
         (0x11, 0x31), // Ch 1

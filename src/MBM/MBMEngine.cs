@@ -1223,8 +1223,8 @@ public class MBMEngine : IDisposable
             int psgIdx = (((patch << 3) | (patch >> 5)) & 7) - 1;
             if (psgIdx >= 0 && psgIdx < MBMConstants.PsgDrums.Length)
             {
-                var (freq, pan, wave, dur) = MBMConstants.PsgDrums[psgIdx];
-                _psg.TriggerDrum(freq, wave, pan, dur);
+                var (drum, psgDrum, data, volume) = MBMConstants.PsgDrums[psgIdx];
+                _psg.TriggerDrum(drum, data, psgDrum, volume);
                 _channelActivity[15] = 4; // PSG
             }
         }

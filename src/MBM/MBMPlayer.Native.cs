@@ -405,15 +405,15 @@ namespace MBMPlayer.MBM
         }
 
         /// <summary>
-        /// The high register, 16 above Item1, holds the key bit (0x20 on OPL, 0x10 on OPLL). It is
-        /// written first with the key off and then on, so the note restarts. The stored high byte
-        /// keeps the key bit set for later bends.
+        /// The high register, 16 above FrequencyRegister, holds the key bit (0x20 on OPL, 0x10 on
+        /// OPLL). It is written first with the key off and then on, so the note restarts. The
+        /// stored high byte keeps the key bit set for later bends.
         /// </summary>
         private void NoteOnEvent(int channel)
         {
             if (IsAudioChannelActive(channel))
             {
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 byte val = _statusTable[channel].Audio.NextFrequencyLow;
                 WriteOPL(reg, val);
                 _statusTable[channel].Audio.LastFrequencyLow = val;
@@ -429,7 +429,7 @@ namespace MBMPlayer.MBM
             }
             if (IsMusicChannelActive(channel))
             {
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 byte val = _statusTable[channel].Music.NextFrequencyLow;
                 WriteOPLL(reg, val);
                 _statusTable[channel].Music.LastFrequencyLow = val;
@@ -452,7 +452,7 @@ namespace MBMPlayer.MBM
             _statusTable[channel].FrequencyMode = 0;
             if (IsAudioChannelActive(channel))
             {
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(reg, _statusTable[channel].Audio.LastFrequencyLow);
                 reg += 16;
                 byte val = (byte)(_statusTable[channel].Audio.NextFrequencyHigh & 0xDF);
@@ -461,7 +461,7 @@ namespace MBMPlayer.MBM
             }
             if (IsMusicChannelActive(channel))
             {
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(reg, _statusTable[channel].Music.LastFrequencyLow);
                 reg += 16;
                 byte val = (byte)(_statusTable[channel].Music.NextFrequencyHigh & 0xEF);
@@ -489,13 +489,13 @@ namespace MBMPlayer.MBM
         private void VolumeChangeEvent(int channel)
         {
             int volume = _stepBuffer[channel] - 114;
-            if (IsAudioChannelActive(channel)) WriteOPL(MBMConstants.AudioRegisterData[channel].Item2, (byte)volume);
+            if (IsAudioChannelActive(channel)) WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister, (byte)volume);
             if (IsMusicChannelActive(channel))
             {
                 int inst = _statusTable[channel].Music.LastInstrument;
                 if (inst > 15) inst = 0;
                 int vol = volume >> 2;
-                WriteOPLL(MBMConstants.MusicRegisterData[channel].Item2, (byte)((inst << 4) | vol));
+                WriteOPLL(MBMConstants.MusicRegisterData[channel].VolumeRegister, (byte)((inst << 4) | vol));
             }
         }
 
@@ -509,12 +509,12 @@ namespace MBMPlayer.MBM
             _stereoSettings[channel] = (byte)(_stepBuffer[channel] - 177 + 1);
             if (!IsAudioChannelActive(channel))
             {
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(reg, 0); WriteOPL(reg + 16u, 0);
             }
             if (!IsMusicChannelActive(channel))
             {
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(reg, 0); WriteOPLL(reg + 16u, 0);
             }
         }
@@ -530,7 +530,7 @@ namespace MBMPlayer.MBM
             _statusTable[channel].Music.LastNote = (byte)(_statusTable[channel].Music.LastNote + noteOffset);
             if (IsAudioChannelActive(channel))
             {
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 int note = _statusTable[channel].Audio.LastNote;
                 if (note >= 1 && note <= MBMConstants.FrequencyTable.Length)
                 {
@@ -545,7 +545,7 @@ namespace MBMPlayer.MBM
             }
             if (IsMusicChannelActive(channel))
             {
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 int note = _statusTable[channel].Music.LastNote;
                 if (note >= 1 && note <= MBMConstants.FrequencyTable.Length)
                 {
@@ -582,7 +582,7 @@ namespace MBMPlayer.MBM
                 brightness += _statusTable[channel].Audio.Brightness & 0x3F;
                 brightness += _statusTable[channel].Audio.Brightness & 0xC0;
                 _statusTable[channel].Audio.Brightness = (byte)brightness;
-                WriteOPL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightness);
+                WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightness);
             }
             // Only the custom OPLL instrument has an editable register 0x02, so built-in
             // instruments are left unchanged.
@@ -613,7 +613,7 @@ namespace MBMPlayer.MBM
                 brightness += _statusTable[channel].Audio.Brightness & 0x3F;
                 brightness += _statusTable[channel].Audio.Brightness & 0xC0;
                 _statusTable[channel].Audio.Brightness = (byte)brightness;
-                WriteOPL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightness);
+                WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightness);
             }
             if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
             {
@@ -633,7 +633,7 @@ namespace MBMPlayer.MBM
             _statusTable[channel].FrequencyMode = 0;
             if (IsAudioChannelActive(channel))
             {
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(reg, _statusTable[channel].Audio.LastFrequencyLow);
                 byte val = (byte)(_statusTable[channel].Audio.NextFrequencyHigh & 0xDF);
                 WriteOPL(reg + 16u, val);
@@ -641,7 +641,7 @@ namespace MBMPlayer.MBM
             }
             if (IsMusicChannelActive(channel))
             {
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(reg, _statusTable[channel].Music.LastFrequencyLow);
                 byte val = (byte)(_statusTable[channel].Music.NextFrequencyHigh & 0xEF);
                 WriteOPLL(reg + 16u, val);
@@ -719,7 +719,7 @@ namespace MBMPlayer.MBM
                 freq += _statusTable[channel].PitchBendValue;
                 _statusTable[channel].Audio.LastFrequencyLow = (byte)(freq & 0xFF);
                 _statusTable[channel].Audio.LastFrequencyHigh = (byte)(freq >> 8);
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(reg, _statusTable[channel].Audio.LastFrequencyLow);
                 WriteOPL(reg + 16u, _statusTable[channel].Audio.LastFrequencyHigh);
             }
@@ -729,7 +729,7 @@ namespace MBMPlayer.MBM
                 freq += _statusTable[channel].PitchBendValue;
                 _statusTable[channel].Music.LastFrequencyLow = (byte)(freq & 0xFF);
                 _statusTable[channel].Music.LastFrequencyHigh = (byte)(freq >> 8);
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(reg, _statusTable[channel].Music.LastFrequencyLow);
                 WriteOPLL(reg + 16u, _statusTable[channel].Music.LastFrequencyHigh);
             }
@@ -749,7 +749,7 @@ namespace MBMPlayer.MBM
                 freq += modValue;
                 _statusTable[channel].Audio.LastFrequencyLow = (byte)(freq & 0xFF);
                 _statusTable[channel].Audio.LastFrequencyHigh = (byte)(freq >> 8);
-                byte reg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(reg, _statusTable[channel].Audio.LastFrequencyLow);
                 WriteOPL(reg + 16u, _statusTable[channel].Audio.LastFrequencyHigh);
             }
@@ -759,7 +759,7 @@ namespace MBMPlayer.MBM
                 freq += modValue;
                 _statusTable[channel].Music.LastFrequencyLow = (byte)(freq & 0xFF);
                 _statusTable[channel].Music.LastFrequencyHigh = (byte)(freq >> 8);
-                byte reg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte reg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(reg, _statusTable[channel].Music.LastFrequencyLow);
                 WriteOPLL(reg + 16u, _statusTable[channel].Music.LastFrequencyHigh);
             }
@@ -853,7 +853,7 @@ namespace MBMPlayer.MBM
             for (int i = 6; i < 9; i++)
             {
                 ushort freq = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - 6]);
-                byte reg = MBMConstants.MusicRegisterData[i].Item1;
+                byte reg = MBMConstants.MusicRegisterData[i].FrequencyRegister;
                 WriteOPLL(reg, (byte)(freq & 0xFF));
                 WriteOPLL(reg + 16u, (byte)((freq >> 8) & 0x1F));
             }
@@ -875,8 +875,8 @@ namespace MBMPlayer.MBM
                 int roll = ((psgDrum << 3) | (psgDrum >> 5)) & 0x07;
                 if (roll >= 1 && roll - 1 < MBMConstants.PsgDrums.Length)
                 {
-                    _psgCount = MBMConstants.PsgDrums[roll - 1].Item1;
-                    _psgVolume = MBMConstants.PsgDrums[roll - 1].Item4;
+                    _psgCount = MBMConstants.PsgDrums[roll - 1].Drum;
+                    _psgVolume = MBMConstants.PsgDrums[roll - 1].Volume;
                 }
             }
             // In drum mode, the low five bits are the rhythm key bits. They are written to 0x0E
@@ -897,9 +897,9 @@ namespace MBMPlayer.MBM
             _isPlaying = false;
             for (int channel = 0; channel < 9; channel++)
             {
-                byte audioReg = MBMConstants.AudioRegisterData[channel].Item1;
+                byte audioReg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(audioReg + 16u, 0);
-                byte musicReg = MBMConstants.MusicRegisterData[channel].Item1;
+                byte musicReg = MBMConstants.MusicRegisterData[channel].FrequencyRegister;
                 WriteOPLL(musicReg + 16u, 0);
             }
         }

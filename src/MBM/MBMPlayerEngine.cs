@@ -476,7 +476,7 @@ public class MBMPlayerEngine : IDisposable
         if (IsAudioChannelActive(channel))
         {
             // Audio channel (OPL)
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low
             byte value = _statusTable[channel].Audio.NextFrequencyLow;
@@ -498,7 +498,7 @@ public class MBMPlayerEngine : IDisposable
         if (IsMusicChannelActive(channel))
         {
             // Music channel (OPLL)
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low
             byte value = _statusTable[channel].Music.NextFrequencyLow;
@@ -521,7 +521,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsAudioChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency high without key-on bit (bit 5)
             WriteOPL(baseAddr, _statusTable[channel].Audio.LastFrequencyLow);
@@ -534,7 +534,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsMusicChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency high without key-on bit (bit 5)
             WriteOPLL(baseAddr, _statusTable[channel].Music.LastFrequencyLow);
@@ -564,7 +564,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsAudioChannelActive(channel))
         {
-            WriteOPL(MBMConstants.AudioRegisterData[channel].Item2, (byte)volume);
+            WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister, (byte)volume);
         }
 
         if (IsMusicChannelActive(channel))
@@ -576,7 +576,7 @@ public class MBMPlayerEngine : IDisposable
             // The OPLL volume has four bits. Code 150 gives volume 36, 36 >> 2 = 9, and with
             // instrument 3 the byte becomes 0x39.
             int vol = volume >> 2;
-            WriteOPLL(MBMConstants.MusicRegisterData[channel].Item2, (byte)((lastInstrument << 4) | vol));
+            WriteOPLL(MBMConstants.MusicRegisterData[channel].VolumeRegister, (byte)((lastInstrument << 4) | vol));
         }
     }
 
@@ -592,7 +592,7 @@ public class MBMPlayerEngine : IDisposable
         if (!IsAudioChannelActive(channel))
         {
             // Clear low byte
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPL(baseAddr, 0x00);
 
             // Clear high byte
@@ -603,7 +603,7 @@ public class MBMPlayerEngine : IDisposable
         if (!IsMusicChannelActive(channel))
         {
             // Clear low byte
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPLL(baseAddr, 0x00);
 
             // Clear high byte
@@ -623,7 +623,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsAudioChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low byte
             int note = _statusTable[channel].Audio.LastNote - 1;
@@ -643,7 +643,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsMusicChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low byte
             int note = _statusTable[channel].Music.LastNote - 1;
@@ -682,7 +682,7 @@ public class MBMPlayerEngine : IDisposable
             brightnessOffset += _statusTable[channel].Audio.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Audio.Brightness & 0xC0;
             _statusTable[channel].Audio.Brightness = (byte)brightnessOffset;
-            WriteOPL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightnessOffset);
+            WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightnessOffset);
         }
 
         // On the OPLL only original instruments (above 15) take brightness changes.
@@ -693,7 +693,7 @@ public class MBMPlayerEngine : IDisposable
             brightnessOffset += _statusTable[channel].Music.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0xC0;
             _statusTable[channel].Music.Brightness = (byte)brightnessOffset;
-            WriteOPLL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightnessOffset);
+            WriteOPLL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightnessOffset);
         }
     }
 
@@ -715,7 +715,7 @@ public class MBMPlayerEngine : IDisposable
             brightnessOffset += _statusTable[channel].Audio.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Audio.Brightness & 0xC0;
             _statusTable[channel].Audio.Brightness = (byte)brightnessOffset;
-            WriteOPL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightnessOffset);
+            WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightnessOffset);
         }
 
         if (IsMusicChannelActive(channel) && _statusTable[channel].Music.LastInstrument > 15)
@@ -725,7 +725,7 @@ public class MBMPlayerEngine : IDisposable
             brightnessOffset += _statusTable[channel].Music.Brightness & 0x3F;
             brightnessOffset += _statusTable[channel].Music.Brightness & 0xC0;
             _statusTable[channel].Music.Brightness = (byte)brightnessOffset;
-            WriteOPLL(MBMConstants.AudioRegisterData[channel].Item2 - 3u, (byte)brightnessOffset);
+            WriteOPLL(MBMConstants.AudioRegisterData[channel].VolumeRegister - 3u, (byte)brightnessOffset);
         }
     }
 
@@ -736,7 +736,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsAudioChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low byte
             WriteOPL(baseAddr, _statusTable[channel].Audio.LastFrequencyLow);
@@ -750,7 +750,7 @@ public class MBMPlayerEngine : IDisposable
 
         if (IsMusicChannelActive(channel))
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
 
             // Write frequency low byte
             WriteOPLL(baseAddr, _statusTable[channel].Music.LastFrequencyLow);
@@ -858,7 +858,7 @@ public class MBMPlayerEngine : IDisposable
             _statusTable[channel].Audio.LastFrequencyHigh = (byte)(frequency >> 8);
 
             // Write updated frequencies to OPL
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPL(baseAddr, _statusTable[channel].Audio.LastFrequencyLow);
             WriteOPL(baseAddr + 0x10u, _statusTable[channel].Audio.LastFrequencyHigh);
         }
@@ -877,7 +877,7 @@ public class MBMPlayerEngine : IDisposable
             _statusTable[channel].Music.LastFrequencyHigh = (byte)(frequency >> 8);
 
             // Write updated frequencies to OPLL
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPLL(baseAddr, _statusTable[channel].Music.LastFrequencyLow);
             WriteOPLL(baseAddr + 0x10u, _statusTable[channel].Music.LastFrequencyHigh);
         }
@@ -904,7 +904,7 @@ public class MBMPlayerEngine : IDisposable
             _statusTable[channel].Audio.LastFrequencyHigh = (byte)(frequency >> 8);
 
             // Write updated frequencies to OPL
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPL(baseAddr, _statusTable[channel].Audio.LastFrequencyLow);
             WriteOPL(baseAddr + 0x10u, _statusTable[channel].Audio.LastFrequencyHigh);
         }
@@ -923,7 +923,7 @@ public class MBMPlayerEngine : IDisposable
             _statusTable[channel].Music.LastFrequencyHigh = (byte)(frequency >> 8);
 
             // Write updated frequencies to OPLL
-            byte baseAddr = MBMConstants.AudioRegisterData[channel].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
             WriteOPLL(baseAddr, _statusTable[channel].Music.LastFrequencyLow);
             WriteOPLL(baseAddr + 0x10u, _statusTable[channel].Music.LastFrequencyHigh);
         }
@@ -1052,7 +1052,7 @@ public class MBMPlayerEngine : IDisposable
             // keeps bit 5 clear, so these writes never key a drum. Drums are keyed only through
             // 0xBD in PlayMusicDrum.
             ushort frequency = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - 6]);
-            byte baseAddr = MBMConstants.AudioRegisterData[i].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[i].FrequencyRegister;
             WriteOPLL(baseAddr, (byte)(frequency & 0xFF));
             WriteOPLL(baseAddr + 0x10u, (byte)((frequency >> 8) & 0x1F));
         }
@@ -1078,8 +1078,8 @@ public class MBMPlayerEngine : IDisposable
             int psgIndex = (((psgByte << 3) | (psgByte >> 5)) & 0x07) - 1;
             if (psgIndex >= 0 && psgIndex < MBMConstants.PsgDrums.Length)
             {
-                _psgCount = MBMConstants.PsgDrums[psgIndex].Item1;
-                _psgVolume = MBMConstants.PsgDrums[psgIndex].Item4;
+                _psgCount = MBMConstants.PsgDrums[psgIndex].Drum;
+                _psgVolume = MBMConstants.PsgDrums[psgIndex].Volume;
             }
         }
 
@@ -1106,7 +1106,7 @@ public class MBMPlayerEngine : IDisposable
         // Silence all channels
         for (int i = 0; i < 9; i++)
         {
-            byte baseAddr = MBMConstants.AudioRegisterData[i].Item1;
+            byte baseAddr = MBMConstants.AudioRegisterData[i].FrequencyRegister;
             WriteOPL((uint)(baseAddr + 0x10), 0);
             WriteOPLL((uint)(baseAddr + 0x10), 0);
         }
