@@ -181,9 +181,9 @@ public class MBMEngine : IDisposable
     private int _position;
     private int _step;
 
-    private ChannelState[] _channels = new ChannelState[9];
+    private ChannelState[] _channels = new ChannelState[NumChannels];
     private byte[] _stereoSettings = new byte[10];
-    private byte[] _stepBuffer = new byte[13];
+    private byte[] _stepBuffer = new byte[StepBufferSize];
     private int _transposeValue;
 
     private bool _isPlaying;
@@ -197,7 +197,7 @@ public class MBMEngine : IDisposable
     private bool _hasFinished;
     private bool _hasStarted;
     private bool _drumsOnly; // Only output OPLL drums, no FM melody
-    private int[] _channelActivity = new int[16]; // activity countdown per platform channel (0=off, 4=active)
+    private int[] _channelActivity = new int[TotalActivitySlots]; // activity countdown per platform channel (0=off, 4=active)
     private readonly bool[] _channelMuted = new bool[TotalActivitySlots];
     private float _audioLeftMix = 1.0f;
     private float _audioRightMix = 1.0f;
@@ -221,11 +221,10 @@ public class MBMEngine : IDisposable
 
     public MBMEngine(uint sampleRate = 44100)
     {
-        _opl = EmuLib.OPL_new(3579545, sampleRate);
-        _opll = EmuLib.OPLL_new(3579545, sampleRate);
+        _opl = EmuLib.OPL_new(EmuLib.OPL_CLOCK, sampleRate);
+        _opll = EmuLib.OPLL_new(EmuLib.OPLL_CLOCK, sampleRate);
         _psg = new EmuPSG(sampleRate, 1789772.5);
-        // Use the plain OPL chip type
-        EmuLib.OPL_setChipType(_opl, 0);
+        EmuLib.OPL_setChipType(_opl, EmuLib.OPL_TYPE_Y8950);
 
         for (uint i = 0; i < 16; i++)
         {
@@ -328,7 +327,7 @@ public class MBMEngine : IDisposable
         byte firstByte = br.ReadByte();
         // A first byte of 255 marks an edit-mode file. In that case the real song length follows
         // as a second byte, and every later field is shifted by one.
-        _isEditMode = (firstByte == MaxPosition);
+        _isEditMode = firstByte == 0xFF;
         if (_isEditMode)
         {
             _header.SongLength = br.ReadByte();
@@ -439,9 +438,9 @@ public class MBMEngine : IDisposable
             // Drum frequencies for channels 6-8
             if (_header.DrumFrequenciesMusic != null)
             {
-                for (int i = 6; i < 9; i++)
+                for (int i = FirstDrumChannel; i < NumChannels; i++)
                 {
-                    ushort freq = _header.DrumFrequenciesMusic[0, i - 6];
+                    ushort freq = _header.DrumFrequenciesMusic[0, i - FirstDrumChannel];
                     WriteOPLL((uint)(0x10 + i), (byte)(freq & 0xFF));
                     WriteOPLL((uint)(0x20 + i), (byte)(freq >> 8));
                 }
@@ -450,7 +449,7 @@ public class MBMEngine : IDisposable
 
         ApplyChipMode();
 
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < NumChannels; i++)
         {
             _channels[i] = new ChannelState
             {
@@ -557,7 +556,7 @@ public class MBMEngine : IDisposable
             if (!SamplesOnly)
             {
                 // Process FM channel events (notes, instruments, effects) - not in SamplesOnly mode
-                for (int ch = 0; ch < 9; ch++)
+                for (int ch = 0; ch < NumChannels; ch++)
                 {
                     if (_stepBuffer[ch] != 0)
                         ProcessChannelEvent(ch);
@@ -578,7 +577,7 @@ public class MBMEngine : IDisposable
 
             // The command slot is processed after the channel events, so a tempo change takes
             // effect from the next tick count and does not alter the step already being played.
-            if (_stepBuffer[12] != 0)
+            if (_stepBuffer[CommandChannel] != 0)
                 ProcessCommand();
         }
         if (_speedCount == _speed - 1)
@@ -596,7 +595,7 @@ public class MBMEngine : IDisposable
             // New note preparation (not in SamplesOnly mode)
             if (!SamplesOnly)
             {
-                for (int ch = 0; ch < 9; ch++)
+                for (int ch = 0; ch < NumChannels; ch++)
                 {
                     // Only note values (1..0x60) are prepared here. Any new note clears pitch bend
                     // and modulation so the effect does not carry over to it.
@@ -742,7 +741,7 @@ public class MBMEngine : IDisposable
         if (_opl == nint.Zero || _opll == nint.Zero)
             return;
 
-        if (activityChannel < 9)
+        if (activityChannel < NumChannels)
         {
             if (muted)
             {
@@ -849,7 +848,7 @@ public class MBMEngine : IDisposable
 
         // OPLL base channels 0-8 (music FM melody + instruments)
         float[] musicPan = DrumsOnly ? muted : MakePanFine(_musicLeftMix, _musicRightMix, _musicVolume);
-        for (uint ch = 0; ch < 9; ch++)
+        for (uint ch = 0; ch < NumChannels; ch++)
             EmuLib.OPLL_setPanFine(_opll, ch, _channelMuted[ch] ? muted : musicPan);
 
         // OPLL rhythm channels 9-13 (if drum mode is in use)
@@ -864,7 +863,7 @@ public class MBMEngine : IDisposable
 
         // OPL FM channels 0-8 (audio synth voices + FM rhythm)
         float[] audioPan = DrumsOnly ? muted : MakePanFine(_audioLeftMix, _audioRightMix, _audioVolume);
-        for (uint ch = 0; ch < 9; ch++)
+        for (uint ch = 0; ch < NumChannels; ch++)
             EmuLib.OPL_setPanFine(_opl, ch, _channelMuted[ch] ? muted : audioPan);
 
         // OPL PCM channels 9-15 (PCM samples) - DrumsOnly doesn't zero these out
@@ -1016,7 +1015,7 @@ public class MBMEngine : IDisposable
             string[] chipModes = { "OFF", "AUDIO", "MUSIC", "BOTH" };
             string[] instNames = { "User", "Violin", "Guitar", "Piano", "Flute", "Clarinet", "Oboe", "Trumpet", "Organ", "Horn", "Synth", "Harpsi", "Vibes", "SynBass", "AcBass", "Elec.Gtr" };
             writer.WriteLine("Channel Settings:");
-            for (int ch = 0; ch < 9; ch++)
+            for (int ch = 0; ch < NumChannels; ch++)
             {
                 int mode = _stereoSettings[ch];
                 string chipMode = mode < 4 ? chipModes[mode] : $"?{mode}";
@@ -1033,15 +1032,15 @@ public class MBMEngine : IDisposable
             }
             writer.WriteLine($"  Tempo: {_header.StartTempo} -> Speed: {_speed}");
             // Decode and log chip mode
-            string chipMode2;
+            string globalChipMode;
             switch (_header.GlobalChipMode)
             {
-                case 0: chipMode2 = "MSX-AUDIO"; break;
-                case 1: chipMode2 = "MSX-MUSIC"; break;
-                case 2: chipMode2 = "STEREO"; break;
-                default: chipMode2 = $"?({_header.GlobalChipMode})"; break;
+                case 0: globalChipMode = "MSX-AUDIO"; break;
+                case 1: globalChipMode = "MSX-MUSIC"; break;
+                case 2: globalChipMode = "STEREO"; break;
+                default: globalChipMode = $"?({_header.GlobalChipMode})"; break;
             }
-            writer.WriteLine($"  Global Chip Mode (xchip): {_header.GlobalChipMode} ({chipMode2})");
+            writer.WriteLine($"  Global Chip Mode (xchip): {_header.GlobalChipMode} ({globalChipMode})");
             writer.WriteLine();
         }
     }
@@ -1114,15 +1113,15 @@ public class MBMEngine : IDisposable
         int bufIdx = 0;
         while (bufIdx < StepBufferSize && _patternDataIndex < _currentPatternData.Length)
         {
-            byte episode = _currentPatternData[_patternDataIndex++];
-            if (episode >= 243)
+            byte packed = _currentPatternData[_patternDataIndex++];
+            if (packed >= 243)
             {
-                int count = episode - 242;
+                int count = packed - 242;
                 for (int i = 0; i < count && bufIdx < StepBufferSize; i++)
                     _stepBuffer[bufIdx++] = 0;
             }
             else
-                _stepBuffer[bufIdx++] = episode;
+                _stepBuffer[bufIdx++] = packed;
         }
         while (bufIdx < StepBufferSize)
             _stepBuffer[bufIdx++] = 0;
@@ -1148,10 +1147,10 @@ public class MBMEngine : IDisposable
         // Reverb is added only to the low byte and then truncated to a byte, so a carry out of the
         // low byte is lost rather than moving into the high byte.
         byte freqLow = (byte)((freq & 0xFF) + (_channels[channel].ReverbValue << 1));
-        int fourByte = (byte)(freq >> 8) << 8 | freqLow;
-        fourByte--;
-        note.NextFreqLow = (byte)(fourByte & 0xFF);
-        note.NextFreqHigh = (byte)((fourByte >> 8) & 0xFF);
+        int freqWord = (byte)(freq >> 8) << 8 | freqLow;
+        freqWord--;
+        note.NextFreqLow = (byte)(freqWord & 0xFF);
+        note.NextFreqHigh = (byte)((freqWord >> 8) & 0xFF);
     }
 
     private void PrepareNoteMusic(int channel, ref NoteData note)
@@ -1209,14 +1208,14 @@ public class MBMEngine : IDisposable
         if (SamplesOnly) return;
         // The low nibble of slot 11 selects a drum patch, 1..15 in DrumSetupMusicPsg. The high
         // nibble of the same slot is the sample number read by PlaySample.
-        byte drumPatch = (byte)(_stepBuffer[FirstDrumChannel + 5] & 0x0F);
+        byte drumPatch = (byte)(_stepBuffer[DrumChannel] & 0x0F);
         if (drumPatch == 0) return;
         byte patch = _header.DrumSetupMusicPsg[drumPatch - 1];
         // Drums play only when the drum column's chip mode includes the music chip (2 or 3).
         bool hasMusic = (_stereoSettings[9] & 2) != 0;
 
         // PSG drum trigger
-        if (patch >= 0x20 && hasMusic && !MutePsg && !_channelMuted[15])
+        if (patch >= 0x20 && hasMusic && !MutePsg && !_channelMuted[ActivityPSG])
         {
             // The top three bits of the patch are rotated down to select the PSG drum, 1..7, and
             // made 0-based. Patches below 0x20 trigger no PSG drum.
@@ -1225,7 +1224,7 @@ public class MBMEngine : IDisposable
             {
                 var (drum, psgDrum, data, volume) = MBMConstants.PsgDrums[psgIdx];
                 _psg.TriggerDrum(drum, data, psgDrum, volume);
-                _channelActivity[15] = 4; // PSG
+                _channelActivity[ActivityPSG] = 4;
             }
         }
 
@@ -1234,23 +1233,23 @@ public class MBMEngine : IDisposable
         {
             // Bits 0..4 of the patch are the rhythm key bits: HH, CYM, TOM, SD and BD. Clearing a
             // muted drum's bit keeps it from being keyed.
-            byte cymbalVal = (byte)(patch & 0x1F);
-            if (_channelMuted[ActivityBD]) cymbalVal &= unchecked((byte)~(1 << 4));  // BD bit 4
-            if (_channelMuted[ActivitySD]) cymbalVal &= unchecked((byte)~(1 << 3));  // SD bit 3
-            if (_channelMuted[ActivityTOM]) cymbalVal &= unchecked((byte)~(1 << 2)); // TOM bit 2
-            if (_channelMuted[ActivityCYM]) cymbalVal &= unchecked((byte)~(1 << 1)); // CYM bit 1
-            if (_channelMuted[ActivityHH]) cymbalVal &= unchecked((byte)~(1 << 0));  // HH bit 0
+            byte rhythmKeys = (byte)(patch & 0x1F);
+            if (_channelMuted[ActivityBD]) rhythmKeys &= unchecked((byte)~(1 << 4));  // BD bit 4
+            if (_channelMuted[ActivitySD]) rhythmKeys &= unchecked((byte)~(1 << 3));  // SD bit 3
+            if (_channelMuted[ActivityTOM]) rhythmKeys &= unchecked((byte)~(1 << 2)); // TOM bit 2
+            if (_channelMuted[ActivityCYM]) rhythmKeys &= unchecked((byte)~(1 << 1)); // CYM bit 1
+            if (_channelMuted[ActivityHH]) rhythmKeys &= unchecked((byte)~(1 << 0));  // HH bit 0
 
             // Writing the rhythm bits with bit 5 (rhythm mode) clear and then set keys off all
             // drums before keying the selected ones, so repeated hits retrigger.
-            WriteOPLL(0x0E, cymbalVal);
-            WriteOPLL(0x0E, (byte)(cymbalVal | 0x20));
+            WriteOPLL(0x0E, rhythmKeys);
+            WriteOPLL(0x0E, (byte)(rhythmKeys | 0x20));
 
-            if ((cymbalVal & 0x10) != 0) _channelActivity[ActivityBD] = 4;
-            if ((cymbalVal & 0x08) != 0) _channelActivity[ActivitySD] = 4;
-            if ((cymbalVal & 0x04) != 0) _channelActivity[ActivityTOM] = 4;
-            if ((cymbalVal & 0x02) != 0) _channelActivity[ActivityCYM] = 4;
-            if ((cymbalVal & 0x01) != 0) _channelActivity[ActivityHH] = 4;
+            if ((rhythmKeys & 0x10) != 0) _channelActivity[ActivityBD] = 4;
+            if ((rhythmKeys & 0x08) != 0) _channelActivity[ActivitySD] = 4;
+            if ((rhythmKeys & 0x04) != 0) _channelActivity[ActivityTOM] = 4;
+            if ((rhythmKeys & 0x02) != 0) _channelActivity[ActivityCYM] = 4;
+            if ((rhythmKeys & 0x01) != 0) _channelActivity[ActivityHH] = 4;
         }
     }
 
@@ -1268,7 +1267,7 @@ public class MBMEngine : IDisposable
         if (volume > 0) _lastSampleVol = volume;
 
         // Sample number 0 means no sample to play
-        if (sampleNumber == 0 || sampleNumber > ActivitySample)
+        if (sampleNumber == 0 || sampleNumber > MBKLoader.NumSampleBlocks)
             return;
 
         // Mark the sample channel active
@@ -1285,18 +1284,18 @@ public class MBMEngine : IDisposable
         _debugWriter?.WriteLine($"  PlaySample: frq={_lastSampleFreq}, vol={_lastSampleVol}, sam={sampleNumber}, addr=0x{block.StartAddress:X4}-0x{block.EndAddress:X4}, ramByte={block.StartAddress * 4}-{block.EndAddress * 4}");
 
         // Convert frequency index to Y8950 DELTA-N
-        int exprIdx = _lastSampleFreq - 1;  // 1-based to 0-based
-        if (exprIdx < 0) exprIdx = 0;
-        if (exprIdx >= AdpcmDeltaN.Length) exprIdx = AdpcmDeltaN.Length - 1;
+        int freqIndex = _lastSampleFreq - 1;  // 1-based to 0-based
+        if (freqIndex < 0) freqIndex = 0;
+        if (freqIndex >= AdpcmDeltaN.Length) freqIndex = AdpcmDeltaN.Length - 1;
 
-        ushort deltaN = AdpcmDeltaN[exprIdx];
+        ushort deltaN = AdpcmDeltaN[freqIndex];
         WriteOPL(0x11, (byte)((deltaN >> 8) & 0xFF));
         WriteOPL(0x10, (byte)(deltaN & 0xFF));
 
         // Volume 0-127 scaled to the ADPCM level register
-        int vox_vol = (int)(_lastSampleVol * 3 * _pcmVolume);
-        if (vox_vol > 0xFF) vox_vol = 0xFF;
-        WriteOPL(0x12, (byte)vox_vol);
+        int adpcmLevel = (int)(_lastSampleVol * 3 * _pcmVolume);
+        if (adpcmLevel > 0xFF) adpcmLevel = 0xFF;
+        WriteOPL(0x12, (byte)adpcmLevel);
 
         // Start and end addresses
         WriteOPL(0x09, (byte)(block.StartAddress & 0xFF));
@@ -1383,9 +1382,7 @@ public class MBMEngine : IDisposable
             // only holds 0..15, so such a patch is sent as instrument 0 (the user patch slot).
             if (instrument > 0x0F) instrument = 0x00;
             int attenuation = newVolume >> 2;
-            // DefaultTranspose (48) is used here as the base of the music chip's instrument/volume
-            // registers 0x30..0x38.
-            WriteOPLL((uint)(DefaultTranspose + ch), (byte)(instrument << 4 | attenuation));
+            WriteOPLL((uint)(0x30 + ch), (byte)(instrument << 4 | attenuation));
         }
     }
 
@@ -1504,7 +1501,7 @@ public class MBMEngine : IDisposable
 
     private void HandleFrequencyEffects()
     {
-        for (int ch = 0; ch < 9; ch++)
+        for (int ch = 0; ch < NumChannels; ch++)
         {
             if (_channels[ch].FrequencyMode == 1) HandlePitchBend(ch);
             else if (_channels[ch].FrequencyMode >= 2) HandleModulation(ch);
@@ -1594,7 +1591,7 @@ public class MBMEngine : IDisposable
         // channels using different custom patches share whichever was loaded last.
         if (instrument == 0) LoadUserInstrumentToOPLL(0);
         else if (instrument >= 16) { LoadUserInstrumentToOPLL(instrument - 16); instrument = 0; }
-        WriteOPLL((uint)(DefaultTranspose + ch), (byte)(instrument << 4 | (volume & 0x0F)));
+        WriteOPLL((uint)(0x30 + ch), (byte)(instrument << 4 | (volume & 0x0F)));
     }
 
     private void LoadUserInstrumentToOPLL(int instrumentIndex)
@@ -1610,9 +1607,9 @@ public class MBMEngine : IDisposable
 
     private void UpdateDrumSet(int drumSet)
     {
-        for (int i = 6; i < 9; i++)
+        for (int i = FirstDrumChannel; i < NumChannels; i++)
         {
-            ushort freq = _header.DrumFrequenciesMusic[drumSet - 1, i - 6];
+            ushort freq = _header.DrumFrequenciesMusic[drumSet - 1, i - FirstDrumChannel];
             WriteOPLL((uint)(0x10 + i), (byte)(freq & 0xFF));
             WriteOPLL((uint)(0x20 + i), (byte)(freq >> 8));
         }
@@ -1621,7 +1618,7 @@ public class MBMEngine : IDisposable
     public void Stop()
     {
         _isPlaying = false;
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < NumChannels; i++)
         {
             WriteOPL((uint)(FreqRegs[i] + 0x10), 0);
             WriteOPLL((uint)(0x20 + i), 0);
@@ -1684,11 +1681,11 @@ public class MBMEngine : IDisposable
         output.WriteLine("├─────┬─────────────┬──────────────┬──────────────┬──────────────────────────────┤");
         output.WriteLine("│ CH  │ Chip Mode   │ Audio Inst   │ Music Inst   │ Status                       │");
         output.WriteLine("├─────┼─────────────┼──────────────┼──────────────┼──────────────────────────────┤");
-        for (int ch = 0; ch < 9; ch++)
+        for (int ch = 0; ch < NumChannels; ch++)
         {
             var t = _header.ChannelChipSet[ch];
             string mode = t switch { 0 => "OFF        ", 1 => "MSX-AUDIO  ", 2 => "MSX-MUSIC  ", 3 => "BOTH       ", _ => $"?{_header.ChannelChipSet[ch],-10}" };
-            string info = (_header.IsDrumMode && ch >= 6) ? "(Drum channel)" : "";
+            string info = (_header.IsDrumMode && ch >= FirstDrumChannel) ? "(Drum channel)" : "";
             output.WriteLine($"│ {ch + 1,-3} │ {mode} │ {_header.StartInstrumentsAudio[ch],12} │ {_header.StartInstrumentsMusic[ch],12} │ {info,-28} │");
         }
         // Drum channel - no instrument (uses global drum switch)
@@ -1795,24 +1792,24 @@ public class MBMEngine : IDisposable
             {
                 // Uses the same run-length decoding as DecrunchStep, but on a local buffer, so
                 // listing does not disturb playback.
-                byte[] buffer = new byte[13];
+                byte[] buffer = new byte[StepBufferSize];
                 int bufIdx = 0;
-                while (bufIdx < 13 && dataPtr < _rawData.Length)
+                while (bufIdx < StepBufferSize && dataPtr < _rawData.Length)
                 {
-                    byte ep = _rawData[dataPtr++];
-                    if (ep >= 243)
+                    byte packed = _rawData[dataPtr++];
+                    if (packed >= 243)
                     {
-                        int count = ep - 242;
-                        for (int i = 0; i < count && bufIdx < 13; i++) buffer[bufIdx++] = 0;
+                        int count = packed - 242;
+                        for (int i = 0; i < count && bufIdx < StepBufferSize; i++) buffer[bufIdx++] = 0;
                     }
-                    else buffer[bufIdx++] = ep;
+                    else buffer[bufIdx++] = packed;
                 }
-                while (bufIdx < 13) buffer[bufIdx++] = 0;
+                while (bufIdx < StepBufferSize) buffer[bufIdx++] = 0;
 
                 var sb = new System.Text.StringBuilder();
                 sb.Append($"│{step,3} │");
 
-                for (int ch = 0; ch < 9; ch++)
+                for (int ch = 0; ch < NumChannels; ch++)
                 {
                     byte val = buffer[ch];
                     string noteStr;
@@ -1853,9 +1850,9 @@ public class MBMEngine : IDisposable
                     sb.Append($"{noteStr}│");
                 }
 
-                int sam = buffer[11] >> 4;
-                int vol = buffer[11] & 0x0F;
-                sb.Append($" {buffer[9]:X2}  │ {buffer[10]:X2}  │{(sam > 0 ? $"{sam:D2} " : "---")}│{(vol > 0 ? $"{vol:X2} " : "---")}│");
+                int sam = buffer[DrumChannel] >> 4;
+                int drum = buffer[DrumChannel] & 0x0F;
+                sb.Append($" {buffer[9]:X2}  │ {buffer[10]:X2}  │{(sam > 0 ? $"{sam:D2} " : "---")}│{(drum > 0 ? $"{drum:X2} " : "---")}│");
                 byte cmd = buffer[CommandChannel];
                 string cmdStr;
                 if (cmd == 0)
@@ -1919,7 +1916,7 @@ public class MBMEngine : IDisposable
         if (targetPosition > _header.SongLength) targetPosition = _header.SongLength;
         Rewind();
         // Iterate Update() steps until we reach the target position (16 steps per position)
-        int maxSteps = (targetPosition * TotalActivitySlots * (_speed + 1)) + 500;
+        int maxSteps = (targetPosition * (MaxStep + 1) * (_speed + 1)) + 500;
         int safety = 0;
         while (_isPlaying && safety < maxSteps)
         {
