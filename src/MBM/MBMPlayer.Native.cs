@@ -31,7 +31,7 @@ namespace MBMPlayer.MBM
         /// One entry per channel 0–8. Each channel can drive an OPL (audio) voice, an OPLL (music)
         /// voice or both, as _stereoSettings allows.
         /// </summary>
-        private readonly ChannelStatus[] _statusTable = new ChannelStatus[9];
+        private readonly ChannelStatus[] _statusTable = new ChannelStatus[MBMConstants.NumChannels];
         /// <summary>
         /// Only entries 0–8 are read by the channel code. Each entry is a bitmask: bit 0 selects
         /// audio, bit 1 selects music.
@@ -41,12 +41,12 @@ namespace MBMPlayer.MBM
         /// One decoded step. Bytes 0–8 are channel events, byte 11 is the drum number in its low
         /// nibble, and byte 12 is the command. A zero byte means no event.
         /// </summary>
-        private readonly byte[] _stepBuffer = new byte[13];
+        private readonly byte[] _stepBuffer = new byte[MBMConstants.StepBufferSize];
         /// <summary>
         /// A value of 48 means no shift, because CalculateNote adds this value and later subtracts
         /// 48.
         /// </summary>
-        private int _transposeValue = 48;
+        private int _transposeValue = MBMConstants.DefaultTranspose;
         private bool _isPlaying;
         
         private float _refreshRate = 60.0f; // default 60 Hz
@@ -70,9 +70,9 @@ namespace MBMPlayer.MBM
         /// </summary>
         public MBMPlayerEngineNative(uint sampleRate = 44100)
         {
-            _opll = EmuLib.OPLL_new(3579545, sampleRate);
-            _opl = EmuLib.OPL_new(3579545, sampleRate);
-            EmuLib.OPL_setChipType(_opl, 0);
+            _opll = EmuLib.OPLL_new(EmuLib.OPLL_CLOCK, sampleRate);
+            _opl = EmuLib.OPL_new(EmuLib.OPL_CLOCK, sampleRate);
+            EmuLib.OPL_setChipType(_opl, EmuLib.OPL_TYPE_Y8950);
             
             if (_opll == IntPtr.Zero || _opl == IntPtr.Zero)
                 throw new InvalidOperationException("Failed to create emulator instances. Make sure emulib.dll is available.");
@@ -168,12 +168,12 @@ namespace MBMPlayer.MBM
                 UpdateDrumSetMusic(1);
             }
 
-            _transposeValue = 48;
+            _transposeValue = MBMConstants.DefaultTranspose;
             // There is at least one tick per step. Tempo commands later set values from 2 to 25.
             _speed = Math.Max(1, (int)_mbmFile.Header.StartTempo);
             _speedCount = 0;
-            _position = 0xFF;  // first step advances to position 0
-            _step = 0x0F;      // first step wraps to step 0
+            _position = MBMConstants.MaxPosition;  // first step advances to position 0
+            _step = MBMConstants.MaxStep;  // first step wraps to step 0
             _isPlaying = true;
             // Clears any events left over from the previous song.
             Array.Clear(_stepBuffer);
@@ -208,11 +208,11 @@ namespace MBMPlayer.MBM
             {
                 // Execute current step
                 _speedCount = 0;
-                for (int h = 0; h < 9; h++)
+                for (int channel = 0; channel < 9; channel++)
                 {
-                    if (_stepBuffer[h] != 0)
+                    if (_stepBuffer[channel] != 0)
                     {
-                        ProcessChannelEvent(h);
+                        ProcessChannelEvent(channel);
                     }
                 }
 
@@ -220,7 +220,7 @@ namespace MBMPlayer.MBM
 
                 // The command runs after this step's notes were already computed a tick earlier. A
                 // transpose or drum-set change therefore only affects later steps.
-                if (_stepBuffer[12] != 0) ProcessCommand();
+                if (_stepBuffer[MBMConstants.CommandChannel] != 0) ProcessCommand();
             }
             // Pre-load next step one tick early; at speed 1 this follows the step played above.
             if (_speedCount == _speed - 1)
@@ -228,17 +228,17 @@ namespace MBMPlayer.MBM
                 // The step and position move a tick before the step executes. A step number of
                 // 16 wraps to 0 and moves to the next song position.
                 _step++;
-                if (_step > 15) { _step = 0; NextSongPosition(); }
+                if (_step > MBMConstants.MaxStep) { _step = 0; NextSongPosition(); }
                 DecrunchNextStep();
-                for (int h = 0; h < 9; h++)
+                for (int channel = 0; channel < 9; channel++)
                 {
                     // Only note codes 1–96 are precomputed. Any running bend or modulation on
                     // the channel stops so that it does not alter the new frequency.
-                    if (_stepBuffer[h] != 0 && _stepBuffer[h] <= 96)
+                    if (_stepBuffer[channel] != 0 && _stepBuffer[channel] <= MBMConstants.NoteOn)
                     {
-                        _statusTable[h].FrequencyMode = 0;
-                        if (IsAudioChannelActive(h)) PlayEventAudio(h);
-                        if (IsMusicChannelActive(h)) PlayEventMusic(h);
+                        _statusTable[channel].FrequencyMode = 0;
+                        if (IsAudioChannelActive(channel)) PlayEventAudio(channel);
+                        if (IsMusicChannelActive(channel)) PlayEventMusic(channel);
                     }
                 }
             }
@@ -306,7 +306,7 @@ namespace MBMPlayer.MBM
         private void DecrunchNextStep()
         {
             int bufferIndex = 0;
-            while (bufferIndex < 13 && _patternDataIndex < _currentPatternData.Length)
+            while (bufferIndex < MBMConstants.StepBufferSize && _patternDataIndex < _currentPatternData.Length)
             {
                 byte val = _currentPatternData[_patternDataIndex++];
                 // Bytes 243–255 are runs of empty slots, from 1 to 13. Example: 245 writes 3
@@ -314,12 +314,12 @@ namespace MBMPlayer.MBM
                 if (val >= 243)
                 {
                     int count = val - 242;
-                    for (int j = 0; j < count && bufferIndex < 13; j++) _stepBuffer[bufferIndex++] = 0;
+                    for (int j = 0; j < count && bufferIndex < MBMConstants.StepBufferSize; j++) _stepBuffer[bufferIndex++] = 0;
                 }
                 else _stepBuffer[bufferIndex++] = val;
             }
             // Clear remaining buffer (end of pattern)
-            while (bufferIndex < 13) _stepBuffer[bufferIndex++] = 0;
+            while (bufferIndex < MBMConstants.StepBufferSize) _stepBuffer[bufferIndex++] = 0;
         }
 
         /// <summary>
@@ -330,18 +330,18 @@ namespace MBMPlayer.MBM
         /// </summary>
         private void ProcessChannelEvent(int channel)
         {
-            byte result = _stepBuffer[channel];
-            if (result <= 96) NoteOnEvent(channel);
-            else if (result == 97) NoteOffEvent(channel);
-            else if (result < 114) InstrumentChangeEvent(channel);
-            else if (result < 177) VolumeChangeEvent(channel);
-            else if (result < 180) StereoChangeEvent(channel);
-            else if (result < 199) NoteLinkEvent(channel);
-            else if (result < 218) PitchEvent(channel);
-            else if (result < 224) BrightnessNegativeEvent(channel);
-            else if (result < 231) ReverbChangeEvent(channel);
-            else if (result < 237) BrightnessPositiveEvent(channel);
-            else if (result == 237) SustainEvent(channel);
+            byte eventByte = _stepBuffer[channel];
+            if (eventByte <= MBMConstants.NoteOn) NoteOnEvent(channel);
+            else if (eventByte == MBMConstants.NoteOff) NoteOffEvent(channel);
+            else if (eventByte < MBMConstants.VolumeChange) InstrumentChangeEvent(channel);
+            else if (eventByte < MBMConstants.StereoSet) VolumeChangeEvent(channel);
+            else if (eventByte < MBMConstants.NoteLink) StereoChangeEvent(channel);
+            else if (eventByte < MBMConstants.Pitch) NoteLinkEvent(channel);
+            else if (eventByte < MBMConstants.BrightnessNegative) PitchEvent(channel);
+            else if (eventByte < MBMConstants.Reverb) BrightnessNegativeEvent(channel);
+            else if (eventByte < MBMConstants.BrightnessPositive) ReverbChangeEvent(channel);
+            else if (eventByte < MBMConstants.Sustain) BrightnessPositiveEvent(channel);
+            else if (eventByte == MBMConstants.Sustain) SustainEvent(channel);
             else ModulationEvent(channel);
         }
 
@@ -351,11 +351,11 @@ namespace MBMPlayer.MBM
         /// </summary>
         private void ProcessCommand()
         {
-            byte command = _stepBuffer[12];
-            if (command <= 23) TempoCommand();
-            else if (command == 24) PatternEndCommand();
-            else if (command < 28) DrumSetMusicCommand();
-            else if (command >= 49) TransposeCommand();
+            byte command = _stepBuffer[MBMConstants.CommandChannel];
+            if (command <= MBMConstants.CommandTempo) TempoCommand();
+            else if (command == MBMConstants.CommandPatternEnd) PatternEndCommand();
+            else if (command < MBMConstants.CommandStatusByte) DrumSetMusicCommand();
+            else if (command >= MBMConstants.CommandTranspose) TransposeCommand();
         }
 
         /// <summary>
@@ -476,7 +476,7 @@ namespace MBMPlayer.MBM
         private void InstrumentChangeEvent(int channel)
         {
             _statusTable[channel].FrequencyMode = 0;
-            int instrument = _stepBuffer[channel] - 98 + 1;
+            int instrument = _stepBuffer[channel] - MBMConstants.InstrumentChange + 1;
             if (IsAudioChannelActive(channel)) UpdateInstrumentAudio(channel, (byte)instrument);
             if (IsMusicChannelActive(channel)) UpdateInstrumentMusic(channel, (byte)instrument);
         }
@@ -488,7 +488,7 @@ namespace MBMPlayer.MBM
         /// </summary>
         private void VolumeChangeEvent(int channel)
         {
-            int volume = _stepBuffer[channel] - 114;
+            int volume = _stepBuffer[channel] - MBMConstants.VolumeChange;
             if (IsAudioChannelActive(channel)) WriteOPL(MBMConstants.AudioRegisterData[channel].VolumeRegister, (byte)volume);
             if (IsMusicChannelActive(channel))
             {
@@ -506,7 +506,7 @@ namespace MBMPlayer.MBM
         private void StereoChangeEvent(int channel)
         {
             _statusTable[channel].FrequencyMode = 0;
-            _stereoSettings[channel] = (byte)(_stepBuffer[channel] - 177 + 1);
+            _stereoSettings[channel] = (byte)(_stepBuffer[channel] - MBMConstants.StereoSet + 1);
             if (!IsAudioChannelActive(channel))
             {
                 byte reg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
@@ -661,27 +661,27 @@ namespace MBMPlayer.MBM
         private void TempoCommand() 
         { 
             // Codes 0–23 give 25 down to 2 ticks per step. Example: 20 gives 5.
-            _speed = 25 - _stepBuffer[12]; 
+            _speed = 25 - _stepBuffer[MBMConstants.CommandChannel]; 
         }
         
         private void PatternEndCommand() 
         { 
             // The next pre-load increments this to 16, which wraps and moves to the next song
             // position.
-            _step = 15; 
+            _step = MBMConstants.MaxStep; 
         }
         
         private void DrumSetMusicCommand() 
         { 
             // Codes 25–27 select drum sets 1–3.
-            int drumSet = _stepBuffer[12] - 25 + 1; 
+            int drumSet = _stepBuffer[MBMConstants.CommandChannel] - MBMConstants.CommandDrumSetMusic + 1; 
             UpdateDrumSetMusic(drumSet); 
         }
         
         private void TransposeCommand() 
         { 
             // Example: 55 gives 48 (no shift), and 67 gives 60 (up 12 notes).
-            _transposeValue = _stepBuffer[12] - 7; 
+            _transposeValue = _stepBuffer[MBMConstants.CommandChannel] - 7; 
         }
 
         /// <summary>
@@ -785,9 +785,9 @@ namespace MBMPlayer.MBM
                 // becomes 0x08.
                 if (reg > 0xC5 && _mbmFile.Header.IsDrumMode)
                 {
-                    int mult = (val & 0x0E) >> 1;
-                    if (mult > 4) mult = 4;
-                    val = (byte)((val & 0xF1) | (mult << 1));
+                    int feedback = (val & 0x0E) >> 1;
+                    if (feedback > 4) feedback = 4;
+                    val = (byte)((val & 0xF1) | (feedback << 1));
                 }
                 WriteOPL(reg, val);
             }
@@ -865,18 +865,19 @@ namespace MBMPlayer.MBM
         private void PlayMusicDrum()
         {
             if (_mbmFile == null) return;
-            byte drumNumber = (byte)(_stepBuffer[11] & 0x0F);
+            byte drumNumber = (byte)(_stepBuffer[MBMConstants.DrumChannel] & 0x0F);
             if (drumNumber == 0) return;
             byte psgDrum = _mbmFile.Header.DrumSetupMusicPsg[drumNumber - 1];
             if (psgDrum >= 0x20)
             {
-                // This reduces to the top three bits of psgDrum. Example: 0x65 gives roll 3, which
-                // selects PsgDrums[2]. Values of 0x20 and above always give a roll of at least 1.
-                int roll = ((psgDrum << 3) | (psgDrum >> 5)) & 0x07;
-                if (roll >= 1 && roll - 1 < MBMConstants.PsgDrums.Length)
+                // This reduces to the top three bits of psgDrum. Example: 0x65 gives PSG drum 3,
+                // which selects PsgDrums[2]. Values of 0x20 and above always give a drum of at
+                // least 1.
+                int psgDrumNumber = ((psgDrum << 3) | (psgDrum >> 5)) & 0x07;
+                if (psgDrumNumber >= 1 && psgDrumNumber - 1 < MBMConstants.PsgDrums.Length)
                 {
-                    _psgCount = MBMConstants.PsgDrums[roll - 1].Drum;
-                    _psgVolume = MBMConstants.PsgDrums[roll - 1].Volume;
+                    _psgCount = MBMConstants.PsgDrums[psgDrumNumber - 1].Drum;
+                    _psgVolume = MBMConstants.PsgDrums[psgDrumNumber - 1].Volume;
                 }
             }
             // In drum mode, the low five bits are the rhythm key bits. They are written to 0x0E

@@ -1,5 +1,6 @@
 using System;
 using MBMPlayer.Emulators;
+using MBMPlayer.Native;
 
 namespace MBMPlayer.MBM;
 
@@ -18,10 +19,10 @@ public class MBMPlayerEngine : IDisposable
     private int _patternDataIndex;
     private byte _psgCount;
     private byte _psgVolume;
-    private readonly ChannelStatus[] _statusTable = new ChannelStatus[9];
+    private readonly ChannelStatus[] _statusTable = new ChannelStatus[MBMConstants.NumChannels];
     private readonly byte[] _stereoSettings = new byte[10];
-    private readonly byte[] _stepBuffer = new byte[13];
-    private int _transposeValue = 48;  // value of 48 is zero transpose
+    private readonly byte[] _stepBuffer = new byte[MBMConstants.StepBufferSize];
+    private int _transposeValue = MBMConstants.DefaultTranspose;  // zero transpose
     private float _refreshRate = 60f;
 
     private byte[] _currentPatternData = Array.Empty<byte>();
@@ -69,7 +70,7 @@ public class MBMPlayerEngine : IDisposable
         // OPLL and OPL initialization
         _opll = new Emu2413(CHIP_CLOCK, sampleRate);
         _opl = new Emu8950(CHIP_CLOCK, sampleRate);
-        _opl.SetChipType(0);  // YM3812 mode
+        _opl.SetChipType(EmuLib.OPL_TYPE_Y8950);
 
         // Initialize status table
         for (int i = 0; i < 9; i++)
@@ -144,8 +145,8 @@ public class MBMPlayerEngine : IDisposable
                 for (int i = 0; i < 9; i++)
                 {
                     byte instrumentRegister = MBMConstants.InstrumentRegisters[channel, i];
-                    byte registerLess32 = MBMConstants.MusicDrums[channel - 6, i];
-                    WriteOPLL(instrumentRegister, registerLess32);
+                    byte drumValue = MBMConstants.MusicDrums[channel - 6, i];
+                    WriteOPLL(instrumentRegister, drumValue);
                 }
             }
 
@@ -153,7 +154,7 @@ public class MBMPlayerEngine : IDisposable
             UpdateDrumSetMusic(1);
         }
 
-        _transposeValue = 48;
+        _transposeValue = MBMConstants.DefaultTranspose;
         // StartTempo 12 gives 5 frames per step, and any StartTempo of 16 or above gives 1.
         _speed = 17 - _mbmFile.Header.StartTempo;
         if (_speed < 1) _speed = 1;
@@ -162,8 +163,8 @@ public class MBMPlayerEngine : IDisposable
         // Position 255 and step 15 make the first step advance wrap _step to 0 and call
         // NextSongPosition. When SongLength is below 255, that maps position 255 to 0 through its
         // last branch, not to LoopPosition.
-        _position = 255;
-        _step = 15;
+        _position = MBMConstants.MaxPosition;
+        _step = MBMConstants.MaxStep;
         _isPlaying = true;
 
         // Clear step buffer
@@ -213,13 +214,13 @@ public class MBMPlayerEngine : IDisposable
             PlayMusicDrum();
 
             // Process commands
-            if (_stepBuffer[12] != 0)
+            if (_stepBuffer[MBMConstants.CommandChannel] != 0)
                 ProcessCommand();
         }
         if (_speedCount == _speed - 1)
         {
             _step++;
-            if (_step > 15)
+            if (_step > MBMConstants.MaxStep)
             {
                 _step = 0;
                 NextSongPosition();
@@ -231,7 +232,7 @@ public class MBMPlayerEngine : IDisposable
             for (int i = 0; i < 9; i++)
             {
                 // Only note codes 1-96 compute a pitch here; key-on follows on the event frame.
-                if (_stepBuffer[i] != 0 && _stepBuffer[i] <= 96)
+                if (_stepBuffer[i] != 0 && _stepBuffer[i] <= MBMConstants.NoteOn)
                 {
                     // A new note cancels any bend or modulation before its pitch is set.
                     _statusTable[i].FrequencyMode = 0;
@@ -331,7 +332,7 @@ public class MBMPlayerEngine : IDisposable
         // 9 and 10 are filled but not read in this class.
         int bufferIndex = 0;
 
-        while (bufferIndex < 13 && _patternDataIndex < _currentPatternData.Length)
+        while (bufferIndex < MBMConstants.StepBufferSize && _patternDataIndex < _currentPatternData.Length)
         {
             byte data = _currentPatternData[_patternDataIndex++];
 
@@ -340,7 +341,7 @@ public class MBMPlayerEngine : IDisposable
             if (data >= 0xF3)
             {
                 int count = data - 0xF2;
-                for (int i = 0; i < count && bufferIndex < 13; i++)
+                for (int i = 0; i < count && bufferIndex < MBMConstants.StepBufferSize; i++)
                 {
                     _stepBuffer[bufferIndex++] = 0;
                 }
@@ -353,7 +354,7 @@ public class MBMPlayerEngine : IDisposable
 
         // If the data runs out mid-step, the rest of the step is empty rather than left over from
         // the previous step.
-        while (bufferIndex < 13)
+        while (bufferIndex < MBMConstants.StepBufferSize)
         {
             _stepBuffer[bufferIndex++] = 0;
         }
@@ -367,47 +368,47 @@ public class MBMPlayerEngine : IDisposable
         // arrives here.
         byte eventByte = _stepBuffer[channel];
 
-        if (eventByte <= 96)  // Note on
+        if (eventByte <= MBMConstants.NoteOn)  // Note on
         {
             NoteOnEvent(channel);
         }
-        else if (eventByte == 97)  // Note off
+        else if (eventByte == MBMConstants.NoteOff)  // Note off
         {
             NoteOffEvent(channel);
         }
-        else if (eventByte < 114)  // Change instruments
+        else if (eventByte < MBMConstants.VolumeChange)  // Change instruments
         {
             InstrumentChangeEvent(channel);
         }
-        else if (eventByte < 177)  // Change volumes
+        else if (eventByte < MBMConstants.StereoSet)  // Change volumes
         {
             VolumeChangeEvent(channel);
         }
-        else if (eventByte < 180)  // Change stereo
+        else if (eventByte < MBMConstants.NoteLink)  // Change stereo
         {
             StereoChangeEvent(channel);
         }
-        else if (eventByte < 199)  // Note links
+        else if (eventByte < MBMConstants.Pitch)  // Note links
         {
             NoteLinkEvent(channel);
         }
-        else if (eventByte < 218)  // Pitch
+        else if (eventByte < MBMConstants.BrightnessNegative)  // Pitch
         {
             PitchEvent(channel);
         }
-        else if (eventByte < 224)  // Brightness -
+        else if (eventByte < MBMConstants.Reverb)  // Brightness -
         {
             BrightnessNegativeEvent(channel);
         }
-        else if (eventByte < 231)  // Reverb
+        else if (eventByte < MBMConstants.BrightnessPositive)  // Reverb
         {
             ReverbChangeEvent(channel);
         }
-        else if (eventByte < 237)  // Brightness +
+        else if (eventByte < MBMConstants.Sustain)  // Brightness +
         {
             BrightnessPositiveEvent(channel);
         }
-        else if (eventByte == 237)  // Sustain
+        else if (eventByte == MBMConstants.Sustain)  // Sustain
         {
             SustainEvent(channel);
         }
@@ -420,23 +421,23 @@ public class MBMPlayerEngine : IDisposable
     private void ProcessCommand()
     {
         // Command is stored at index 12 after DecrunchNextStep() fills the buffer
-        byte command = _stepBuffer[12];
+        byte command = _stepBuffer[MBMConstants.CommandChannel];
 
         // Command codes: 0-23 tempo, 24 pattern end, 25-27 drum set, 49 and above transpose. Codes
         // 28-48 do nothing.
-        if (command <= 23)
+        if (command <= MBMConstants.CommandTempo)
         {
             TempoCommand();
         }
-        else if (command == 24)
+        else if (command == MBMConstants.CommandPatternEnd)
         {
             PatternEndCommand();
         }
-        else if (command < 28)
+        else if (command < MBMConstants.CommandStatusByte)
         {
             DrumSetMusicCommand();
         }
-        else if (command >= 49)
+        else if (command >= MBMConstants.CommandTranspose)
         {
             TransposeCommand();
         }
@@ -549,7 +550,7 @@ public class MBMPlayerEngine : IDisposable
     {
         _statusTable[channel].FrequencyMode = 0;
 
-        int instrumentIndex = _stepBuffer[channel] - 98 + 1;  // Index from 1
+        int instrumentIndex = _stepBuffer[channel] - MBMConstants.InstrumentChange + 1;  // Index from 1
 
         if (IsAudioChannelActive(channel))
             UpdateInstrumentAudio(channel, (byte)instrumentIndex);
@@ -560,7 +561,7 @@ public class MBMPlayerEngine : IDisposable
 
     private void VolumeChangeEvent(int channel)
     {
-        int volume = _stepBuffer[channel] - 114;
+        int volume = _stepBuffer[channel] - MBMConstants.VolumeChange;
 
         if (IsAudioChannelActive(channel))
         {
@@ -585,7 +586,7 @@ public class MBMPlayerEngine : IDisposable
         _statusTable[channel].FrequencyMode = 0;
         // Codes 177-179 store 1, 2 or 3. Bit 0 routes the channel to the OPL and bit 1 to the
         // OPLL.
-        _stereoSettings[channel] = (byte)(_stepBuffer[channel] - 177 + 1);
+        _stereoSettings[channel] = (byte)(_stepBuffer[channel] - MBMConstants.StereoSet + 1);
 
         // A chip that no longer plays this channel gets both frequency bytes zeroed. This also
         // clears its key-on bit, so its note stops.
@@ -776,7 +777,7 @@ public class MBMPlayerEngine : IDisposable
     private void TempoCommand()
     {
         // Commands 0-23 give 25 down to 2 frames per step.
-        _speed = 25 - _stepBuffer[12];
+        _speed = 25 - _stepBuffer[MBMConstants.CommandChannel];
     }
 
     private void PatternEndCommand()
@@ -784,13 +785,13 @@ public class MBMPlayerEngine : IDisposable
         // This runs in the event frame after the step has already advanced. The next advance
         // therefore wraps to 0 and moves to the next position, skipping the pattern's remaining
         // steps.
-        _step = 15;  // Set step to end of current pattern
+        _step = MBMConstants.MaxStep;  // Set step to end of current pattern
     }
 
     private void DrumSetMusicCommand()
     {
         // Commands 25, 26 and 27 select drum sets 1, 2 and 3.
-        int drumSet = _stepBuffer[12] - 25 + 1;
+        int drumSet = _stepBuffer[MBMConstants.CommandChannel] - MBMConstants.CommandDrumSetMusic + 1;
         UpdateDrumSetMusic(drumSet);
     }
 
@@ -798,7 +799,7 @@ public class MBMPlayerEngine : IDisposable
     {
         // Command 55 yields 48, the neutral value. Each unit above or below moves notes by one
         // table entry.
-        _transposeValue = _stepBuffer[12] - 7;
+        _transposeValue = _stepBuffer[MBMConstants.CommandChannel] - 7;
     }
 
     /// <summary>
@@ -967,10 +968,10 @@ public class MBMPlayerEngine : IDisposable
             {
                 // In drum mode, bits 1-3 are capped at 4 and the other bits are kept: 0x0E becomes
                 // 0x08.
-                int regLevel = (value & 0x0E) >> 1;
-                if (regLevel > 4)
-                    regLevel = 4;
-                value = (byte)((value & 0xF1) | (regLevel << 1));
+                int feedback = (value & 0x0E) >> 1;
+                if (feedback > 4)
+                    feedback = 4;
+                value = (byte)((value & 0xF1) | (feedback << 1));
             }
 
             WriteOPL(register, value);
@@ -1064,7 +1065,7 @@ public class MBMPlayerEngine : IDisposable
             return;
 
         // The low nibble of slot 11 picks drum entry 1-15; 0 means no drum on this step.
-        byte drumIndex = (byte)(_stepBuffer[11] & 0x0F);
+        byte drumIndex = (byte)(_stepBuffer[MBMConstants.DrumChannel] & 0x0F);
         if (drumIndex == 0)
             return;
 
