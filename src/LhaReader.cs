@@ -27,36 +27,36 @@ namespace MBMPlayer
             int U32(int position) { Chk(position, 4); return data[position] | (data[position + 1] << 8) | (data[position + 2] << 16) | (data[position + 3] << 24); }
             string Str(int position, int length) { Chk(position, length); var c = new char[length]; for (int i = 0; i < length; i++) c[i] = (char)data[position + i]; return new string(c); }
 
-            int position0 = 0;
+            int headerPosition = 0;
             var result = new List<LhaEntry>();
             // A header size byte of 0 marks the end of the archive; any padding after it is not read.
-            while (data.Length - position0 >= 24 && data[position0] != 0)
+            while (data.Length - headerPosition >= 24 && data[headerPosition] != 0)
             {
-                int level = U8(position0 + 20);
+                int level = U8(headerPosition + 20);
                 if (level > 3) throw new InvalidDataException("LHA: unknown header level " + level);
-                if (level == 3 && U16(position0) != 4) throw new InvalidDataException("LHA: header level 3 with unknown word size");
-                int nameLength = U8(position0 + 21);
+                if (level == 3 && U16(headerPosition) != 4) throw new InvalidDataException("LHA: header level 3 with unknown word size");
+                int nameLength = U8(headerPosition + 21);
                 LhaEntry entry = new LhaEntry
                 {
-                    PackMethod = Str(position0 + 2, 5),
-                    PackedLength = U32(position0 + 7),
-                    Length = U32(position0 + 11)
+                    PackMethod = Str(headerPosition + 2, 5),
+                    PackedLength = U32(headerPosition + 7),
+                    Length = U32(headerPosition + 11)
                 };
                 if (level < 2 && nameLength > 0)
                 {
-                    string tempName = Str(position0 + 22, nameLength);
-                    int tempNameEnd = tempName.IndexOf('\0');
-                    entry.Name = tempNameEnd >= 0 ? tempName.Substring(0, tempNameEnd) : tempName;
+                    string name = Str(headerPosition + 22, nameLength);
+                    int nameEnd = name.IndexOf('\0');
+                    entry.Name = nameEnd >= 0 ? name.Substring(0, nameEnd) : name;
                 }
                 if (level > 0)
                 {
-                    int extPosition = level switch { 3 => 28, 2 => 24, _ => U8(position0) };
+                    int extPosition = level switch { 3 => 28, 2 => 24, _ => U8(headerPosition) };
                     int extUnit = level == 3 ? 4 : 2;
                     int extLength;
-                    string windowsDirectory = null;
-                    while ((extLength = level == 3 ? U32(position0 + extPosition) : U16(position0 + extPosition)) > 0)
+                    string? windowsDirectory = null;
+                    while ((extLength = level == 3 ? U32(headerPosition + extPosition) : U16(headerPosition + extPosition)) > 0)
                     {
-                        int extContent = position0 + extPosition + extUnit + 1;
+                        int extContent = headerPosition + extPosition + extUnit + 1;
                         int extContentLength = extLength - extUnit - 1;
                         switch (U8(extContent - 1)) // extended header type
                         {
@@ -75,24 +75,24 @@ namespace MBMPlayer
                         entry.Name = windowsDirectory.Replace('\xFF', '\\') + entry.Name;
                     }
                 }
-                int dataPosition = level < 2 ? U8(position0) + 2 : level == 2 ? U16(position0) : U32(position0 + 24);
+                int dataPosition = level < 2 ? U8(headerPosition) + 2 : level == 2 ? U16(headerPosition) : U32(headerPosition + 24);
                 // Level 1: skip the extended headers that follow the base header
                 if (level == 1)
                 {
-                    int skipLength = U8(position0);
+                    int skipLength = U8(headerPosition);
                     int skipExtLength;
-                    while ((skipExtLength = U16(position0 + skipLength)) > 0) skipLength += skipExtLength;
+                    while ((skipExtLength = U16(headerPosition + skipLength)) > 0) skipLength += skipExtLength;
                     skipLength += 2;
                     entry.PackedLength -= skipLength - dataPosition;
                     dataPosition = skipLength;
                 }
                 if (dataPosition < 0) throw new InvalidDataException("LHA: invalid header size");
                 if (entry.Length < 0) throw new InvalidDataException("LHA: invalid original size");
-                Chk(position0 + dataPosition, entry.PackedLength);
+                Chk(headerPosition + dataPosition, entry.PackedLength);
                 entry.Data = new byte[entry.PackedLength];
-                Array.Copy(data, position0 + dataPosition, entry.Data, 0, entry.PackedLength);
+                Array.Copy(data, headerPosition + dataPosition, entry.Data, 0, entry.PackedLength);
                 result.Add(entry);
-                position0 += dataPosition + entry.PackedLength;
+                headerPosition += dataPosition + entry.PackedLength;
             }
             return result;
         }
@@ -169,7 +169,7 @@ namespace MBMPlayer
             mc = maxCodes;
             lb = lookupBits;
             codeLengths = new byte[maxCodes];
-            int lookupSize = System.Math.Max(1 << lookupBits, maxCodes << 1) + (maxCodes << 1);
+            int lookupSize = Math.Max(1 << lookupBits, maxCodes << 1) + (maxCodes << 1);
             lookup = new int[lookupSize];
         }
 
@@ -198,8 +198,8 @@ namespace MBMPlayer
         {
             int lookupSize = 1 << lookupBits;
             int lookupPos = 0;
-            int mc, maxLength;
-            int length = 1, length2 = (lookupSize >> 1);
+            int nextNode, maxLength;
+            int length = 1, span = (lookupSize >> 1);
 
             // Fill lookup table for code lengths up to lookupBits bits
             while (length <= lookupBits)
@@ -208,13 +208,13 @@ namespace MBMPlayer
                 {
                     if (codeLengths[i] == length)
                     {
-                        int repeatCount = length2;
+                        int repeatCount = span;
                         while (repeatCount-- > 0)
                             lookup[lookupPos++] = i;
                     }
                 }
                 length++;
-                length2 >>= 1;
+                span >>= 1;
             }
 
             // If we've already used all slots, we're done
@@ -224,7 +224,7 @@ namespace MBMPlayer
             for (int i = lookupPos; i < lookupSize; i++)
                 lookup[i] = 65535;
 
-            mc = Math.Max(lookupSize >> 1, maxCodes);
+            nextNode = Math.Max(lookupSize >> 1, maxCodes);
             lookupPos <<= 16;
             maxLength = 0;
             for (int i = 0; i < maxCodes; i++)
@@ -232,7 +232,7 @@ namespace MBMPlayer
 
             // Build tree for longer codes (beyond lookupBits -> prefix-free tree)
             length = lookupBits + 1;
-            length2 = 32768;
+            span = 32768;
             while (length <= maxLength)
             {
                 for (int i = 0; i < maxCodes; i++)
@@ -244,18 +244,18 @@ namespace MBMPlayer
                         {
                             if (lookup[leafPos] == 65535)
                             {
-                                lookup[mc << 1] = 65535;
-                                lookup[(mc << 1) + 1] = 65535;
-                                lookup[leafPos] = mc++;
+                                lookup[nextNode << 1] = 65535;
+                                lookup[(nextNode << 1) + 1] = 65535;
+                                lookup[leafPos] = nextNode++;
                             }
                             leafPos = lookup[leafPos] << 1 | ((lookupPos >> (15 - j)) & 1);
                         }
                         lookup[leafPos] = i;
-                        lookupPos += length2;
+                        lookupPos += span;
                     }
                 }
                 length++;
-                length2 >>= 1;
+                span >>= 1;
             }
         }
 
@@ -282,86 +282,86 @@ namespace MBMPlayer
 
             while (b.outputPos < b.length)
             {
-                int blocksize = ReadBits(16, ref b);
+                int blockSize = ReadBits(16, ref b);
                 // Data that ends early reads as zero bits, and a block of no symbols would never end.
-                if (blocksize == 0) throw new InvalidDataException("LHA: corrupt data");
+                if (blockSize == 0) throw new InvalidDataException("LHA: corrupt data");
 
                 // Clear code tree with 0's
-                { int x2 = codeTreeCount; while (x2-- > 0) codeTreeLengths[x2] = 0; }
+                { int i = codeTreeCount; while (i-- > 0) codeTreeLengths[i] = 0; }
 
                 // Read code tree
-                int codeTreeBits = (int)System.Math.Ceiling(System.Math.Log2(codeTreeCount + 1));
-                int v2 = System.Math.Min(ReadBits(codeTreeBits, ref b), codeTreeCount);
+                int codeTreeBits = (int)Math.Ceiling(Math.Log2(codeTreeCount + 1));
+                int codeCount = Math.Min(ReadBits(codeTreeBits, ref b), codeTreeCount);
 
-                if (v2 == 0) // code tree using lookup only
+                if (codeCount == 0) // code tree using lookup only
                 {
                     BuildSingleCodeTree(codeTree, codeTreeLengths, codeTreeCount, codeTreeLookupBits, ReadBits(codeTreeBits, ref b));
                 }
                 else
                 {
-                    for (int x2 = 0; x2 < v2; x2++)
+                    for (int i = 0; i < codeCount; i++)
                     {
-                        codeTreeLengths[x2] = (byte)ReadBits(3, ref b);
-                        if (codeTreeLengths[x2] == 7)
+                        codeTreeLengths[i] = (byte)ReadBits(3, ref b);
+                        if (codeTreeLengths[i] == 7)
                         {
                             while (ReadBits(1, ref b) != 0)
-                                codeTreeLengths[x2]++;
+                                codeTreeLengths[i]++;
                         }
-                        if (x2 == 2) x2 += ReadBits(2, ref b);
+                        if (i == 2) i += ReadBits(2, ref b);
                     }
                     BuildTree(codeTree, codeTreeLengths, codeTreeCount, codeTreeLookupBits);
                 }
 
                 // Clear character/length tree with 0's
-                { int x3 = characterTreeCount; while (x3-- > 0) characterTreeLengths[x3] = 0; }
+                { int i = characterTreeCount; while (i-- > 0) characterTreeLengths[i] = 0; }
 
                 // Read character/length tree
-                int characterTreeBits = (int)System.Math.Ceiling(System.Math.Log2(characterTreeCount + 1));
-                int v3 = System.Math.Min(ReadBits(characterTreeBits, ref b), characterTreeCount);
+                int characterTreeBits = (int)Math.Ceiling(Math.Log2(characterTreeCount + 1));
+                int characterCount = Math.Min(ReadBits(characterTreeBits, ref b), characterTreeCount);
 
-                if (v3 == 0) // character/length tree using lookup only
+                if (characterCount == 0) // character/length tree using lookup only
                 {
                     BuildSingleCodeTree(characterTree, characterTreeLengths, characterTreeCount, characterTreeLookupBits, ReadBits(characterTreeBits, ref b));
                 }
                 else
                 {
-                    for (int x3 = 0; x3 < v3; x3++)
+                    for (int i = 0; i < characterCount; i++)
                     {
-                        int t = DecodeValue(codeTree, codeTreeLengths, codeTreeCount, codeTreeLookupBits, ref b);
-                        if (t == 1) x3 += ReadBits(4, ref b) + 2;
-                        else if (t == 2) x3 += ReadBits(9, ref b) + 19;
-                        else if (t > 2) characterTreeLengths[x3] = (byte)(t - 2);
+                        int lengthCode = DecodeValue(codeTree, codeTreeLengths, codeTreeCount, codeTreeLookupBits, ref b);
+                        if (lengthCode == 1) i += ReadBits(4, ref b) + 2;
+                        else if (lengthCode == 2) i += ReadBits(9, ref b) + 19;
+                        else if (lengthCode > 2) characterTreeLengths[i] = (byte)(lengthCode - 2);
                     }
                     BuildTree(characterTree, characterTreeLengths, characterTreeCount, characterTreeLookupBits);
                 }
 
                 // Clear position tree with 0's
-                { int x4 = positionTreeCount; while (x4-- > 0) positionTreeLengths[x4] = 0; }
+                { int i = positionTreeCount; while (i-- > 0) positionTreeLengths[i] = 0; }
 
                 // Read position tree
-                int positionTreeBits = (int)System.Math.Ceiling(System.Math.Log2(positionTreeCount + 1));
-                int v4 = System.Math.Min(ReadBits(positionTreeBits, ref b), positionTreeCount);
+                int positionTreeBits = (int)Math.Ceiling(Math.Log2(positionTreeCount + 1));
+                int positionCount = Math.Min(ReadBits(positionTreeBits, ref b), positionTreeCount);
 
-                if (v4 == 0) // position tree using lookup only
+                if (positionCount == 0) // position tree using lookup only
                 {
                     BuildSingleCodeTree(positionTree, positionTreeLengths, positionTreeCount, positionTreeLookupBits, ReadBits(positionTreeBits, ref b));
                 }
                 else
                 {
-                    for (int x4 = 0; x4 < v4; x4++)
+                    for (int i = 0; i < positionCount; i++)
                     {
-                        positionTreeLengths[x4] = (byte)ReadBits(3, ref b);
-                        if (positionTreeLengths[x4] == 7)
+                        positionTreeLengths[i] = (byte)ReadBits(3, ref b);
+                        if (positionTreeLengths[i] == 7)
                         {
                             while (ReadBits(1, ref b) != 0)
-                                positionTreeLengths[x4]++;
+                                positionTreeLengths[i]++;
                         }
                     }
                     BuildTree(positionTree, positionTreeLengths, positionTreeCount, positionTreeLookupBits);
                 }
 
                 // Decode symbols and match sequences
-                while (blocksize-- > 0 && b.outputPos < b.length)
+                while (blockSize-- > 0 && b.outputPos < b.length)
                 {
                     int character = DecodeValue(characterTree, characterTreeLengths, characterTreeCount, characterTreeLookupBits, ref b);
 
@@ -373,12 +373,12 @@ namespace MBMPlayer
                     else
                     {
                         int matchLength = character - 256 + 3;
-                        int v5 = DecodeValue(positionTree, positionTreeLengths, positionTreeCount, positionTreeLookupBits, ref b);
-                        int matchDistance = v5 switch
+                        int positionCode = DecodeValue(positionTree, positionTreeLengths, positionTreeCount, positionTreeLookupBits, ref b);
+                        int matchDistance = positionCode switch
                         {
                             0 => 0, // window[b.windowPos-1]
                             1 => 1, // window[b.windowPos-2]
-                            _ => (1 << (v5 - 1)) + ReadBits(v5 - 1, ref b)
+                            _ => (1 << (positionCode - 1)) + ReadBits(positionCode - 1, ref b)
                         };
 
                         // Output match
