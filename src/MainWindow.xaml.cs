@@ -90,7 +90,7 @@ public partial class MainWindow : Window
     private double[] _displayLevels = Array.Empty<double>();
     private double[] _opllDisplayLevels = Array.Empty<double>();
     /// <summary>
-    /// Indexed by FM channel 0–8. Values 1/3 mean MSX-MUSIC and 2/3 mean MSX-AUDIO, and
+    /// Indexed by FM channel 0–8. Values 1/3 mean MSX-AUDIO and 2/3 mean MSX-MUSIC, and
     /// UpdateBarColors reads them that way.
     /// </summary>
     private byte[] _channelChipModes = new byte[10];
@@ -587,10 +587,10 @@ public partial class MainWindow : Window
                 {
                     // The two halves light separately: the left half for modes 1 and 3, the right
                     // half for 2 and 3. A channel with neither shows a single grey bar.
-                    bool isMsxMusic = chipMode is 1 or 3;
-                    bool isMsxAudio = chipMode is 2 or 3;
+                    bool isMsxAudio = chipMode is 1 or 3;
+                    bool isMsxMusic = chipMode is 2 or 3;
 
-                    if (!isMsxMusic && !isMsxAudio)
+                    if (!isMsxAudio && !isMsxMusic)
                     {
                         _eqBarsOpl[i].Fill = DefaultBarBrush;
                         _eqBarsOpl[i].Visibility = Visibility.Visible;
@@ -598,9 +598,9 @@ public partial class MainWindow : Window
                     }
                     else
                     {
-                        _eqBarsOpl[i].Fill = isMsxMusic ? OplBrush : DefaultBarBrush;
+                        _eqBarsOpl[i].Fill = isMsxAudio ? OplBrush : DefaultBarBrush;
                         _eqBarsOpl[i].Visibility = Visibility.Visible;
-                        _eqBarsOpll[i].Fill = isMsxAudio ? OpllBrush : DefaultBarBrush;
+                        _eqBarsOpll[i].Fill = isMsxMusic ? OpllBrush : DefaultBarBrush;
                         _eqBarsOpll[i].Visibility = Visibility.Visible;
                     }
                 }
@@ -651,7 +651,7 @@ public partial class MainWindow : Window
 
         if (dialog.ShowDialog() == true)
         {
-            string ext = System.IO.Path.GetExtension(dialog.FileName).ToLowerInvariant();
+            string ext = Path.GetExtension(dialog.FileName).ToLowerInvariant();
             if (ext is ".zip" or ".lzh" or ".lha")
             {
                 HandleArchiveFile(dialog.FileName);
@@ -762,8 +762,8 @@ public partial class MainWindow : Window
 
             TrackNameText.Text = _audioPlayer.TrackName;
             if (string.IsNullOrWhiteSpace(TrackNameText.Text))
-                TrackNameText.Text = System.IO.Path.GetFileNameWithoutExtension(filename);
-            StatusText.Text = $"Loaded: {System.IO.Path.GetFileName(filename)}";
+                TrackNameText.Text = Path.GetFileNameWithoutExtension(filename);
+            StatusText.Text = $"Loaded: {Path.GetFileName(filename)}";
             // The layout is rebuilt before bars are coloured and reset, because both loop over the
             // arrays the rebuild resizes.
             SetEqualizerLayout(_audioPlayer.IsDrumMode);
@@ -914,10 +914,10 @@ public partial class MainWindow : Window
         // Keeps at least 20 px of travel even on a very small canvas.
         double maxBarHeight = Math.Max(20, canvasHeight - 4);
 
-        double fmVolume = AudioVolumeSlider.Value / 100.0;
-        double scc1Volume = MusicVolumeSlider.Value / 100.0;
-        double scc2Volume = PsgVolumeSlider.Value / 100.0;
-        double drumsVolume = RhythmVolumeSlider.Value / 100.0;
+        double audioVolume = AudioVolumeSlider.Value / 100.0;
+        double musicVolume = MusicVolumeSlider.Value / 100.0;
+        double psgVolume = PsgVolumeSlider.Value / 100.0;
+        double rhythmVolume = RhythmVolumeSlider.Value / 100.0;
         double pcmVolume = PcmVolumeSlider.Value / 100.0;
 
         for (int i = 0; i < _activeNumBars; i++)
@@ -954,13 +954,13 @@ public partial class MainWindow : Window
             // is 0, and the MSX-MUSIC volume otherwise. 9–13 are rhythm, 14 is PCM and the rest
             // are PSG.
             if (activityCh < 9)
-                channelVolume = _isStereoMode ? fmVolume : _audioPlayer.GlobalChipMode == 0 ? fmVolume : scc1Volume;
+                channelVolume = _isStereoMode ? audioVolume : _audioPlayer.GlobalChipMode == 0 ? audioVolume : musicVolume;
             else if (activityCh >= 9 && activityCh <= 13)
-                channelVolume = drumsVolume;
+                channelVolume = rhythmVolume;
             else if (activityCh == 14)
                 channelVolume = pcmVolume;
             else
-                channelVolume = scc2Volume;
+                channelVolume = psgVolume;
 
             double targetHeight = normalized * maxBarHeight * channelVolume;
             // Exponential smoothing: 55% old and 45% new each 50 ms tick. From rest toward 100 the
@@ -974,8 +974,7 @@ public partial class MainWindow : Window
             {
                 // In stereo the paired right bar shows the same activity but scaled by the
                 // MSX-MUSIC volume, so the two halves differ only by their chip volumes.
-                double opllNormalized = normalized;
-                double opllTarget = opllNormalized * maxBarHeight * scc1Volume;
+                double opllTarget = normalized * maxBarHeight * musicVolume;
                 _opllDisplayLevels[i] = _opllDisplayLevels[i] * 0.55 + opllTarget * 0.45;
                 double opllBar = Math.Max(MinBarHeight, _opllDisplayLevels[i]);
                 _eqBarsOpll[i].Height = opllBar;
@@ -1067,12 +1066,12 @@ public partial class MainWindow : Window
     /// Also fires during InitializeComponent, before the traces exist, hence the null checks. The
     /// gain is reset because each mode measures its peak differently.
     /// </summary>
-    private void ScopeModeCombo_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void ScopeModeCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         _scopeMode = ScopeModeCombo.SelectedIndex;
-        var comboVis  = _scopeMode == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        var stereoVis = _scopeMode == 1 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        var sumVis    = _scopeMode == 2 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        var comboVis  = _scopeMode == 0 ? Visibility.Visible : Visibility.Collapsed;
+        var stereoVis = _scopeMode == 1 ? Visibility.Visible : Visibility.Collapsed;
+        var sumVis    = _scopeMode == 2 ? Visibility.Visible : Visibility.Collapsed;
         if (_scopeLineCombined != null) _scopeLineCombined.Visibility = comboVis;
         if (_scopeLineLeft     != null) _scopeLineLeft.Visibility     = stereoVis;
         if (_scopeLineRight    != null) _scopeLineRight.Visibility    = stereoVis;
@@ -1211,7 +1210,7 @@ public partial class MainWindow : Window
     // ------------------------------------------------------------------
 
     private System.Windows.Media.Imaging.WriteableBitmap? _gonioBitmap;
-    private System.Windows.Controls.Image? _gonioImage;
+    private Image? _gonioImage;
     private Line? _gonioDiagLeft;
     private Line? _gonioDiagRight;
     private TextBlock? _gonioLabelL;
@@ -1232,9 +1231,9 @@ public partial class MainWindow : Window
         GoniometerCanvas.Children.Add(_gonioDiagLeft);
         GoniometerCanvas.Children.Add(_gonioDiagRight);
 
-        _gonioImage = new System.Windows.Controls.Image
+        _gonioImage = new Image
         {
-            Stretch         = System.Windows.Media.Stretch.None,
+            Stretch         = Stretch.None,
             IsHitTestVisible= false
         };
         GoniometerCanvas.Children.Add(_gonioImage);
@@ -1282,7 +1281,7 @@ public partial class MainWindow : Window
 
         if (_gonioSize > 0)
         {
-            var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
+            var dpi = VisualTreeHelper.GetDpi(this);
             double dpiX = dpi.PixelsPerInchX;
             double dpiY = dpi.PixelsPerInchY;
             // The bitmap is sized in device pixels so that Stretch.None shows it one-to-one. For
@@ -1294,7 +1293,7 @@ public partial class MainWindow : Window
             // when the layout changes.
             _gonioBitmap = new System.Windows.Media.Imaging.WriteableBitmap(
                 _gonioSize, _gonioSize, dpiX, dpiY,
-                System.Windows.Media.PixelFormats.Bgra32, null);
+                PixelFormats.Bgra32, null);
             if (_gonioImage != null)
             {
                 _gonioImage.Source = _gonioBitmap;
@@ -1343,11 +1342,11 @@ public partial class MainWindow : Window
             int total  = stride * ph;
             for (int i = 0; i < total; i += 4)
             {
-                byte b = ptr[i], g2 = ptr[i + 1], r = ptr[i + 2], a = ptr[i + 3];
-                ptr[i]     = (byte)(b  * 217 >> 8);
-                ptr[i + 1] = (byte)(g2 * 217 >> 8);
-                ptr[i + 2] = (byte)(r  * 217 >> 8);
-                ptr[i + 3] = (byte)(a  * 217 >> 8);
+                byte blue = ptr[i], green = ptr[i + 1], red = ptr[i + 2], alpha = ptr[i + 3];
+                ptr[i]     = (byte)(blue  * 217 >> 8);
+                ptr[i + 1] = (byte)(green * 217 >> 8);
+                ptr[i + 2] = (byte)(red   * 217 >> 8);
+                ptr[i + 3] = (byte)(alpha * 217 >> 8);
             }
 
             // Plot samples as 2x2 bright dots (alpha = 255, no blending issues)
@@ -1357,12 +1356,12 @@ public partial class MainWindow : Window
                 // (mono) on the vertical axis, L alone toward the top-left "+L" corner, R alone
                 // toward the top-right "+R" corner, and L = -R (out of phase) on the horizontal
                 // axis.
-                float l  = raw[i * 2];
-                float rv = raw[i * 2 + 1];
+                float left  = raw[i * 2];
+                float right = raw[i * 2 + 1];
 
                 // 45° CCW rotation: M = +L (left→top), S = +R (right→top)
-                double x = (rv - l) * rot * g;
-                double y = (l + rv) * rot * g;
+                double x = (right - left) * rot * g;
+                double y = (left + right) * rot * g;
 
                 // Screen y grows downward, so y is subtracted from the centre to make positive
                 // sums plot upward.
@@ -1370,9 +1369,9 @@ public partial class MainWindow : Window
                 int py = (int)(cy - y);
 
                 for (int dy = 0; dy <= 1; dy++)
-                for (int dx2 = 0; dx2 <= 1; dx2++)
+                for (int dx = 0; dx <= 1; dx++)
                 {
-                    int sx = px + dx2, sy = py + dy;
+                    int sx = px + dx, sy = py + dy;
                     // The unsigned cast also rejects negative coordinates, so dots off the bitmap
                     // on any side are skipped with a single compare each.
                     if ((uint)sx >= (uint)pw || (uint)sy >= (uint)ph) continue;
@@ -1562,7 +1561,7 @@ public partial class MainWindow : Window
             // first .dsk, else the first .mbm.
             string? archiveFile = files.FirstOrDefault(f =>
             {
-                string ext = System.IO.Path.GetExtension(f).ToLowerInvariant();
+                string ext = Path.GetExtension(f).ToLowerInvariant();
                 return ext is ".zip" or ".lzh" or ".lha";
             });
             if (archiveFile != null)
@@ -1621,7 +1620,7 @@ public partial class MainWindow : Window
 
     private static bool IsArchiveFile(string path)
     {
-        string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
+        string ext = Path.GetExtension(path).ToLowerInvariant();
         return ext is ".zip" or ".lzh" or ".lha";
     }
 
@@ -1630,7 +1629,7 @@ public partial class MainWindow : Window
         string? tempDir = null;
         try
         {
-            string ext = System.IO.Path.GetExtension(archivePath).ToLowerInvariant();
+            string ext = Path.GetExtension(archivePath).ToLowerInvariant();
 
             List<string> dskFiles;
             if (ext == ".zip")
@@ -1691,13 +1690,13 @@ public partial class MainWindow : Window
             }
             else
             {
-                var a = LhaReader.Read(File.ReadAllBytes(archivePath)).First(e => e.Name == selectedDsk);
-                File.WriteAllBytes(dskPath, LhaReader.Unpack(a));
+                var lhaEntry = LhaReader.Read(File.ReadAllBytes(archivePath)).First(e => e.Name == selectedDsk);
+                File.WriteAllBytes(dskPath, LhaReader.Unpack(lhaEntry));
             }
             // Builds the status from what HandleDskFile left, with the archive name appended, once
             // it has loaded a song: a cancelled choice or a failure leaves its own text.
             if (HandleDskFile(dskPath))
-                StatusText.Text = $"Loaded: {StatusText.Text?.Replace("Loaded: ", "")} (from {System.IO.Path.GetFileName(archivePath)})";
+                StatusText.Text = $"Loaded: {StatusText.Text?.Replace("Loaded: ", "")} (from {Path.GetFileName(archivePath)})";
         }
         catch (Exception ex)
         {
@@ -1751,20 +1750,20 @@ public partial class MainWindow : Window
             Directory.CreateDirectory(_dskTempDir);
 
             byte[] mbmData = dsk.ExtractFile(selectedFile);
-            string tempPath = System.IO.Path.Combine(_dskTempDir, selectedFile);
-            System.IO.File.WriteAllBytes(tempPath, mbmData);
+            string tempPath = Path.Combine(_dskTempDir, selectedFile);
+            File.WriteAllBytes(tempPath, mbmData);
 
             // Every .mbk on the disk is extracted next to the song, so the kit lookup in LoadFile
             // can find its match.
             foreach (string mbkName in dsk.ListFiles(".mbk"))
             {
                 byte[] mbkData = dsk.ExtractFile(mbkName);
-                string mbkTempPath = System.IO.Path.Combine(_dskTempDir, mbkName);
-                System.IO.File.WriteAllBytes(mbkTempPath, mbkData);
+                string mbkTempPath = Path.Combine(_dskTempDir, mbkName);
+                File.WriteAllBytes(mbkTempPath, mbkData);
             }
 
             LoadFile(tempPath);
-            StatusText.Text = $"Loaded: {selectedFile} (from {System.IO.Path.GetFileName(dskPath)})";
+            StatusText.Text = $"Loaded: {selectedFile} (from {Path.GetFileName(dskPath)})";
             return true;
         }
         catch (Exception ex)
@@ -1777,11 +1776,11 @@ public partial class MainWindow : Window
 
     private void CleanupDskTempFiles()
     {
-        if (_dskTempDir != null && System.IO.Directory.Exists(_dskTempDir))
+        if (_dskTempDir != null && Directory.Exists(_dskTempDir))
         {
             try
             {
-                System.IO.Directory.Delete(_dskTempDir, true);
+                Directory.Delete(_dskTempDir, true);
             }
             catch
             {
@@ -1846,10 +1845,10 @@ public partial class MainWindow : Window
         return songs;
     }
 
-    private static readonly string CacheDir = System.IO.Path.Combine(
+    private static readonly string CacheDir = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MBMPlayer", "cache");
 
-    private static async System.Threading.Tasks.Task<string> DownloadOrGetCached(string url, string archiveName)
+    private static async Task<string> DownloadOrGetCached(string url, string archiveName)
     {
         Directory.CreateDirectory(CacheDir);
         // The cache is keyed on the last URL segment alone. Any URL ending in the same file name
@@ -1869,7 +1868,7 @@ public partial class MainWindow : Window
         return cachedPath;
     }
 
-    private async System.Threading.Tasks.Task LoadSongFromLibrary(SongEntry song)
+    private async Task LoadSongFromLibrary(SongEntry song)
     {
         // The button is disabled for the whole download and extract, so two library loads cannot
         // overlap.
@@ -1910,7 +1909,7 @@ public partial class MainWindow : Window
     // Startup: load most recent song
     // ------------------------------------------------------------------
 
-    private async System.Threading.Tasks.Task LoadMostRecentSong()
+    private async Task LoadMostRecentSong()
     {
         var recent = SongStorage.GetRecent();
         if (recent.Count == 0) return;
@@ -1924,7 +1923,7 @@ public partial class MainWindow : Window
         string? tempDir = null;
         try
         {
-            string ext = System.IO.Path.GetExtension(archivePath).ToLowerInvariant();
+            string ext = Path.GetExtension(archivePath).ToLowerInvariant();
 
             // With no disk name, the MBM sits directly in the archive and is extracted straight
             // into the song folder. tempDir stays null, so finally deletes nothing.
@@ -1951,8 +1950,7 @@ public partial class MainWindow : Window
                     using (var zs = ze.Open()) using (var f = File.Create(path)) zs.CopyTo(f);
                     // Also extract matching MBK from the same archive
                     foreach (var mbkEntry in archive.Entries.Where(e =>
-                        e.Name.EndsWith(".mbk", StringComparison.OrdinalIgnoreCase) ||
-                        e.Name.EndsWith(".MBK", StringComparison.OrdinalIgnoreCase)))
+                        e.Name.EndsWith(".mbk", StringComparison.OrdinalIgnoreCase)))
                     {
                         string mbkPath = Path.Combine(_dskTempDir, mbkEntry.Name);
                         using var ms = mbkEntry.Open(); using var mf = File.Create(mbkPath);

@@ -138,7 +138,7 @@ namespace MBMPlayer
             // Any source that is not an IList<SongEntry> counts as zero shown, which would read as
             // "No matches found" whenever the tab has songs; both branches of ApplySearchFilter
             // set a List<SongEntry>.
-            var displayed = (SongsGrid.ItemsSource as System.Collections.Generic.IList<SongEntry>)?.Count ?? 0;
+            var displayed = (SongsGrid.ItemsSource as IList<SongEntry>)?.Count ?? 0;
             var total = _tabSongs.Count;
 
             // An empty tab gets its own message first, so "No matches found" only appears when the
