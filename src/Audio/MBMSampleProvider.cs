@@ -29,7 +29,7 @@ namespace MBMPlayer.Audio
         /// Holds interleaved left/right floats, so 4096 entries hold the most recent 2048 stereo
         /// frames.
         /// </summary>
-        private readonly float[] _scopeBuffer = new float[4096]; // Circular buffer for scope display
+        private readonly float[] _scopeBuffer = new float[ScopeBufferSamples * 2]; // Circular buffer for scope display
         private int _scopeWritePos = 0;
         /// <summary>
         /// Guards the aggregate scope buffer and write position between the audio thread and scope
@@ -65,7 +65,7 @@ namespace MBMPlayer.Audio
             // Initialize per-channel scope buffers
             for (int i = 0; i < ChannelCount; i++)
             {
-                _channelScopeBuffers[i] = new float[4096];
+                _channelScopeBuffers[i] = new float[ScopeBufferSamples * 2];
             }
         }
 

@@ -232,7 +232,7 @@ namespace MBMPlayer.MBM
 
 			// Get the offset for this pattern from the address table
 			// Edit mode and regular mode have a different base offset for patterns
-			int baseOffset = IsEditMode ? 0x241 : ((0x178) + Header.SongLength + 1);
+			int baseOffset = IsEditMode ? 0x241 : 0x178 + Header.SongLength + 1;
 			// 0x178 is the regular header size (376 bytes), so the regular base is where the
 			// position table ends: a song length of 10 gives 0x178 + 11 = 0x183. PatternData starts
 			// after the address table, two bytes a pattern further on. Addresses below the data or
