@@ -100,11 +100,11 @@ public class MBMEngine : IDisposable
     /// <summary>Maps MBM activity channels 9-13 to OPLL rhythm channel indices</summary>
     private static readonly Dictionary<int, uint> ActivityToOpllRhythm = new()
     {
-        { 9,  9 },  // ActivityBD  -> OPLL reg 9
-        { 10, 11 }, // ActivitySD  -> OPLL reg 11
-        { 11, 12 }, // ActivityTOM -> OPLL reg 12
-        { 12, 13 }, // ActivityCYM -> OPLL reg 13
-        { 13, 10 }, // ActivityHH  -> OPLL reg 10
+        { ActivityBD,  9 },
+        { ActivitySD,  11 },
+        { ActivityTOM, 12 },
+        { ActivityCYM, 13 },
+        { ActivityHH,  10 },
     };
 
     #endregion
@@ -795,20 +795,20 @@ public class MBMEngine : IDisposable
         // capped at 15. Volume 0.5 adds 7, so a nibble of 4 becomes 11.
         int attenuationSteps = (int)((1f - _rhythmVolume) * 15f);
         byte reg0x36 = _header.DrumVolumesMusic[0];
-        int attack0 = Math.Min(15, (reg0x36 & 0x0F) + attenuationSteps);
+        int bassDrumLevel = Math.Min(15, (reg0x36 & 0x0F) + attenuationSteps);
         // Register 0x36 holds only one drum level, in its low nibble, so the high nibble is kept
         // unchanged.
-        WriteOPLL(0x36, (byte)(reg0x36 & 0xF0 | attack0));
+        WriteOPLL(0x36, (byte)(reg0x36 & 0xF0 | bassDrumLevel));
 
         byte reg0x37 = _header.DrumVolumesMusic[1];
-        int attack1 = Math.Min(15, ((reg0x37 >> 4) & 0x0F) + attenuationSteps);
-        int attack2 = Math.Min(15, (reg0x37 & 0x0F) + attenuationSteps);
-        WriteOPLL(0x37, (byte)(attack1 << 4 | attack2));
+        int hiHatLevel = Math.Min(15, ((reg0x37 >> 4) & 0x0F) + attenuationSteps);
+        int snareDrumLevel = Math.Min(15, (reg0x37 & 0x0F) + attenuationSteps);
+        WriteOPLL(0x37, (byte)(hiHatLevel << 4 | snareDrumLevel));
 
         byte reg0x38 = _header.DrumVolumesMusic[2];
-        int attack3 = Math.Min(15, ((reg0x38 >> 4) & 0x0F) + attenuationSteps);
-        int attack4 = Math.Min(15, (reg0x38 & 0x0F) + attenuationSteps);
-        WriteOPLL(0x38, (byte)(attack3 << 4 | attack4));
+        int tomLevel = Math.Min(15, ((reg0x38 >> 4) & 0x0F) + attenuationSteps);
+        int cymbalLevel = Math.Min(15, (reg0x38 & 0x0F) + attenuationSteps);
+        WriteOPLL(0x38, (byte)(tomLevel << 4 | cymbalLevel));
     }
 
     /// <summary>
@@ -1313,29 +1313,29 @@ public class MBMEngine : IDisposable
         _channelActivity[ch] = 4; // active (countdown to 0)
         if (IsAudioActive(ch))
         {
-            byte regA = FreqRegs[ch];
-            WriteOPL(regA, _channels[ch].Audio.NextFreqLow);
+            byte reg = FreqRegs[ch];
+            WriteOPL(reg, _channels[ch].Audio.NextFreqLow);
             _channels[ch].Audio.LastFreqLow = _channels[ch].Audio.NextFreqLow;
-            regA += 0x10;
+            reg += 0x10;
             // Writing the key bit (0x20) clear first and then set forces a fresh key-on, even when
             // the previous note is still held, so the envelope restarts.
-            WriteOPL(regA, (byte)(_channels[ch].Audio.NextFreqHigh & 0xDF));
-            WriteOPL(regA, (byte)(_channels[ch].Audio.NextFreqHigh | 0x20));
+            WriteOPL(reg, (byte)(_channels[ch].Audio.NextFreqHigh & 0xDF));
+            WriteOPL(reg, (byte)(_channels[ch].Audio.NextFreqHigh | 0x20));
             _channels[ch].Audio.LastFreqHigh = (byte)(_channels[ch].Audio.NextFreqHigh | 0x20);
         }
         if (IsMusicActive(ch))
         {
-            byte regA = (byte)(0x10 + ch);
-            WriteOPLL(regA, _channels[ch].Music.NextFreqLow);
+            byte reg = (byte)(0x10 + ch);
+            WriteOPLL(reg, _channels[ch].Music.NextFreqLow);
             _channels[ch].Music.LastFreqLow = _channels[ch].Music.NextFreqLow;
-            regA = (byte)(0x20 + ch);
+            reg = (byte)(0x20 + ch);
             // On the music chip the key bit is 0x10 and 0x20 is sustain. Clearing and then setting
             // 0x10 retriggers the note while keeping the sustain bit from NextFreqHigh.
-            byte val1 = (byte)(_channels[ch].Music.NextFreqHigh & 0xEF);
-            byte val2 = (byte)(_channels[ch].Music.NextFreqHigh | 0x10);
-            WriteOPLL(regA, val1);
-            WriteOPLL(regA, val2);
-            _channels[ch].Music.LastFreqHigh = val2;
+            byte keyOff = (byte)(_channels[ch].Music.NextFreqHigh & 0xEF);
+            byte keyOn = (byte)(_channels[ch].Music.NextFreqHigh | 0x10);
+            WriteOPLL(reg, keyOff);
+            WriteOPLL(reg, keyOn);
+            _channels[ch].Music.LastFreqHigh = keyOn;
         }
     }
 
@@ -1344,12 +1344,12 @@ public class MBMEngine : IDisposable
         _channels[ch].FrequencyMode = 0;
         if (IsAudioActive(ch))
         {
-            byte regA = FreqRegs[ch];
+            byte reg = FreqRegs[ch];
             // Note off rewrites the last frequency with only the key bit cleared, so the note
             // releases at its current pitch, including any bend.
-            WriteOPL(regA, _channels[ch].Audio.LastFreqLow);
+            WriteOPL(reg, _channels[ch].Audio.LastFreqLow);
             byte val = (byte)(_channels[ch].Audio.LastFreqHigh & 0xDF);
-            WriteOPL((uint)(regA + 0x10), val);
+            WriteOPL((uint)(reg + 0x10), val);
             _channels[ch].Audio.LastFreqHigh = val;
         }
         if (IsMusicActive(ch))
