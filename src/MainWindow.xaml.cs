@@ -542,7 +542,7 @@ public partial class MainWindow : Window
     private static Brush GetChipBrush(int chipMode)
     {
         // Chip modes outside 1–4 get the idle grey.
-        return chipMode >= 1 && chipMode <= 4 ? WarmBarBrush : new SolidColorBrush(Color.FromRgb(0x3A, 0x50, 0x60));
+        return chipMode >= 1 && chipMode <= 4 ? WarmBarBrush : DefaultBarBrush;
     }
 
     private static LinearGradientBrush CreateWarmGradient()
