@@ -84,7 +84,7 @@ namespace MBMPlayer.MBM
                 EmuLib.OPL_setPan(_opl, i, 0x03);
             }
 
-            for (int i = 0; i < 9; i++) _statusTable[i] = new ChannelStatus();
+            for (int i = 0; i < MBMConstants.NumChannels; i++) _statusTable[i] = new ChannelStatus();
         }
 
         public void Load(string filename)
@@ -130,7 +130,8 @@ namespace MBMPlayer.MBM
                 // Music on all channels
                 for (int i = 0; i < 10; i++)
                 {
-                    if (i >= 6 && i < 9 && _mbmFile.Header.IsDrumMode) _stereoSettings[i] = 0; // drum channels muted in drum mode
+                    if (i >= MBMConstants.FirstDrumChannel && i < MBMConstants.NumChannels && _mbmFile.Header.IsDrumMode)
+                        _stereoSettings[i] = 0; // drum channels muted in drum mode
                     else _stereoSettings[i] = 2; // music only
                 }
             }
@@ -142,13 +143,13 @@ namespace MBMPlayer.MBM
 
             // In drum mode, channels 6–8 get no music instrument because the drum voices below use
             // them. Audio instruments are still loaded on all nine channels.
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MBMConstants.NumChannels; i++)
             {
                 _statusTable[i].FrequencyMode = 0;
                 _statusTable[i].PitchBendValue = 0;
                 _statusTable[i].ReverbValue = _mbmFile.Header.StartReverb[i];
                 UpdateInstrumentAudio(i, _mbmFile.Header.StartInstrumentsAudio[i]);
-                if (i < 6 || !_mbmFile.Header.IsDrumMode) 
+                if (i < MBMConstants.FirstDrumChannel || !_mbmFile.Header.IsDrumMode) 
                     UpdateInstrumentMusic(i, _mbmFile.Header.StartInstrumentsMusic[i]);
             }
 
@@ -156,12 +157,12 @@ namespace MBMPlayer.MBM
             {
                 // Drum voices come from rows 0–2 of MusicDrums and use the same register map as
                 // audio instruments.
-                for (int i = 6; i < 9; i++)
+                for (int i = MBMConstants.FirstDrumChannel; i < MBMConstants.NumChannels; i++)
                 {
                     for (int j = 0; j < 9; j++)
                     {
                         byte reg = MBMConstants.InstrumentRegisters[i, j];
-                        byte val = MBMConstants.MusicDrums[i - 6, j];
+                        byte val = MBMConstants.MusicDrums[i - MBMConstants.FirstDrumChannel, j];
                         WriteOPLL(reg, val);
                     }
                 }
@@ -208,7 +209,7 @@ namespace MBMPlayer.MBM
             {
                 // Execute current step
                 _speedCount = 0;
-                for (int channel = 0; channel < 9; channel++)
+                for (int channel = 0; channel < MBMConstants.NumChannels; channel++)
                 {
                     if (_stepBuffer[channel] != 0)
                     {
@@ -230,7 +231,7 @@ namespace MBMPlayer.MBM
                 _step++;
                 if (_step > MBMConstants.MaxStep) { _step = 0; NextSongPosition(); }
                 DecrunchNextStep();
-                for (int channel = 0; channel < 9; channel++)
+                for (int channel = 0; channel < MBMConstants.NumChannels; channel++)
                 {
                     // Only note codes 1–96 are precomputed. Any running bend or modulation on
                     // the channel stops so that it does not alter the new frequency.
@@ -277,7 +278,7 @@ namespace MBMPlayer.MBM
             bool active = (_stereoSettings[channel] & 2) != 0;
             // In drum mode, channels 6–8 belong to the rhythm section and never take melodic music
             // events.
-            if (_mbmFile.Header.IsDrumMode) active = active && channel < 6;
+            if (_mbmFile.Header.IsDrumMode) active = active && channel < MBMConstants.FirstDrumChannel;
             return active;
         }
 
@@ -700,7 +701,7 @@ namespace MBMPlayer.MBM
 
         private void HandleFrequencyMode()
         {
-            for (int channel = 0; channel < 9; channel++)
+            for (int channel = 0; channel < MBMConstants.NumChannels; channel++)
             {
                 if (_statusTable[channel].FrequencyMode == 1) HandlePitchBend(channel);
                 else if (_statusTable[channel].FrequencyMode >= 2) HandleModulation(channel);
@@ -850,9 +851,9 @@ namespace MBMPlayer.MBM
         private void UpdateDrumSetMusic(int drumSet)
         {
             if (_mbmFile == null) return;
-            for (int i = 6; i < 9; i++)
+            for (int i = MBMConstants.FirstDrumChannel; i < MBMConstants.NumChannels; i++)
             {
-                ushort freq = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - 6]);
+                ushort freq = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - MBMConstants.FirstDrumChannel]);
                 byte reg = MBMConstants.MusicRegisterData[i].FrequencyRegister;
                 WriteOPLL(reg, (byte)(freq & 0xFF));
                 WriteOPLL(reg + 16u, (byte)((freq >> 8) & 0x1F));
@@ -896,7 +897,7 @@ namespace MBMPlayer.MBM
         public void Stop()
         {
             _isPlaying = false;
-            for (int channel = 0; channel < 9; channel++)
+            for (int channel = 0; channel < MBMConstants.NumChannels; channel++)
             {
                 byte audioReg = MBMConstants.AudioRegisterData[channel].FrequencyRegister;
                 WriteOPL(audioReg + 16u, 0);

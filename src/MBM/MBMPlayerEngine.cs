@@ -73,7 +73,7 @@ public class MBMPlayerEngine : IDisposable
         _opl.SetChipType(EmuLib.OPL_TYPE_Y8950);
 
         // Initialize status table
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MBMConstants.NumChannels; i++)
         {
             _statusTable[i] = new ChannelStatus();
         }
@@ -120,7 +120,7 @@ public class MBMPlayerEngine : IDisposable
         Array.Copy(_mbmFile.Header.ChannelChipSet, _stereoSettings, 10);
 
         // Initialize all channels
-        for (byte i = 0; i < 9; i++)
+        for (byte i = 0; i < MBMConstants.NumChannels; i++)
         {
             _statusTable[i].FrequencyMode = 0;
             _statusTable[i].PitchBendValue = 0;
@@ -128,7 +128,7 @@ public class MBMPlayerEngine : IDisposable
             UpdateInstrumentAudio(i, _mbmFile.Header.StartInstrumentsAudio[i]);
 
             // Music instruments only for non-drum mode channels or channels 6-8
-            if (i < 6 || !_mbmFile.Header.IsDrumMode)
+            if (i < MBMConstants.FirstDrumChannel || !_mbmFile.Header.IsDrumMode)
             {
                 // In drum mode this runs for channels 0-5 only, otherwise for all nine. In drum
                 // mode channels 6-8 get the fixed drum registers below instead.
@@ -140,12 +140,12 @@ public class MBMPlayerEngine : IDisposable
         if (_mbmFile.Header.IsDrumMode)
         {
             // Setup frequency registers for channels 6-8 in drum mode
-            for (int channel = 6; channel < 9; channel++)
+            for (int channel = MBMConstants.FirstDrumChannel; channel < MBMConstants.NumChannels; channel++)
             {
                 for (int i = 0; i < 9; i++)
                 {
                     byte instrumentRegister = MBMConstants.InstrumentRegisters[channel, i];
-                    byte drumValue = MBMConstants.MusicDrums[channel - 6, i];
+                    byte drumValue = MBMConstants.MusicDrums[channel - MBMConstants.FirstDrumChannel, i];
                     WriteOPLL(instrumentRegister, drumValue);
                 }
             }
@@ -203,7 +203,7 @@ public class MBMPlayerEngine : IDisposable
             _speedCount = 0;
 
             // Play events
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MBMConstants.NumChannels; i++)
             {
                 if (_stepBuffer[i] != 0)
                     ProcessChannelEvent(i);
@@ -229,7 +229,7 @@ public class MBMPlayerEngine : IDisposable
             DecrunchNextStep();
 
             // Play notes
-            for (int i = 0; i < 9; i++)
+            for (int i = 0; i < MBMConstants.NumChannels; i++)
             {
                 // Only note codes 1-96 compute a pitch here; key-on follows on the event frame.
                 if (_stepBuffer[i] != 0 && _stepBuffer[i] <= MBMConstants.NoteOn)
@@ -294,7 +294,7 @@ public class MBMPlayerEngine : IDisposable
     {
         bool active = (_stereoSettings[channel] & 2) != 0;
         if (_mbmFile!.Header.IsDrumMode)
-            active = active && (channel < 6);
+            active = active && (channel < MBMConstants.FirstDrumChannel);
         return active;
     }
 
@@ -827,7 +827,7 @@ public class MBMPlayerEngine : IDisposable
 
     private void HandleFrequencyMode()
     {
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MBMConstants.NumChannels; i++)
         {
             if (_statusTable[i].FrequencyMode == 1)  // Pitch mode
             {
@@ -1047,12 +1047,12 @@ public class MBMPlayerEngine : IDisposable
         if (_mbmFile == null) return;  // Safety check
 
         // Execute drum set
-        for (int i = 6; i < 9; i++)
+        for (int i = MBMConstants.FirstDrumChannel; i < MBMConstants.NumChannels; i++)
         {
             // Drum sets are 1-based, so set 1 reads row 0. The high byte is masked to 0x1F, which
             // keeps bit 5 clear, so these writes never key a drum. Drums are keyed only through
             // 0xBD in PlayMusicDrum.
-            ushort frequency = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - 6]);
+            ushort frequency = (ushort)(2 * _mbmFile.Header.DrumFrequenciesMusic[drumSet - 1, i - MBMConstants.FirstDrumChannel]);
             byte baseAddr = MBMConstants.AudioRegisterData[i].FrequencyRegister;
             WriteOPLL(baseAddr, (byte)(frequency & 0xFF));
             WriteOPLL(baseAddr + 0x10u, (byte)((frequency >> 8) & 0x1F));
@@ -1105,7 +1105,7 @@ public class MBMPlayerEngine : IDisposable
         _isPlaying = false;
 
         // Silence all channels
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < MBMConstants.NumChannels; i++)
         {
             byte baseAddr = MBMConstants.AudioRegisterData[i].FrequencyRegister;
             WriteOPL((uint)(baseAddr + 0x10), 0);
